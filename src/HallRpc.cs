@@ -476,7 +476,7 @@ namespace LeviathanHall
             }
             Announce(hallId);
             // Unlike OnAnswer, no position is passed here.
-            Hall.Surface(hallId);
+            Hall.Surface(hallId, null);
             AfterArrival(hallId);
         }
 

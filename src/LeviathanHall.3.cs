@@ -11,6 +11,9 @@ using UnityEngine;
 
 namespace LeviathanHall 
 {
+    // The ground a planter is dressed as, kept in its world data under Planter.SoilKey.
+    internal enum Soil { Bare = 0, Cultivated, Grass, Path, Paved }
+
     // ---------------------------------------------------------------------
     // The planter: a dirt block built with the hammer, painted like ground.
     // ---------------------------------------------------------------------
@@ -325,6 +328,78 @@ namespace LeviathanHall
             // _shown advances only when Turf.Dress reports success, so a failed dressing is tried
             // again on the next one-second check.
             if (Turf.Dress(gameObject, soil == Soil.Grass)) _shown = stored;
+        }
+    }
+
+    // ---------------------------------------------------------------------
+    // Turf: tufts of the game's own grass on top of a planter gone to grass.
+    // ---------------------------------------------------------------------
+    internal static class Turf
+    {
+        private const string CoverName = "LH_turf";
+        private static Mesh _mesh;
+        private static Material _material;
+
+        // Grass cover on for a Grass planter, off otherwise; false while there is no grass to copy.
+        internal static bool Dress(GameObject planter, bool grass)
+        {
+            if (planter == null) return true;
+            Transform cover = planter.transform.Find(CoverName);
+            if (!grass)
+            {
+                if (cover != null) UnityEngine.Object.Destroy(cover.gameObject);
+                return true;
+            }
+            if (cover != null) return true;
+            if (!FindGrass()) return false;
+
+            // The top of the planter from its renderers, read before the cover is added.
+            Bounds? box = null;
+            foreach (Renderer r in planter.GetComponentsInChildren<Renderer>(true))
+            {
+                if (r == null) continue;
+                if (box == null) box = r.bounds;
+                else { Bounds b = box.Value; b.Encapsulate(r.bounds); box = b; }
+            }
+            if (box == null) return false;
+
+            // A three-by-three patch of tufts across the top; only mesh and renderer, no collider.
+            GameObject root = new GameObject(CoverName);
+            root.transform.SetParent(planter.transform, false);
+            Bounds top = box.Value;
+            for (int i = 0; i < 9; i++)
+            {
+                GameObject tuft = new GameObject(CoverName + "_tuft", typeof(MeshFilter), typeof(MeshRenderer));
+                tuft.transform.SetParent(root.transform, false);
+                tuft.transform.position = new Vector3(
+                    top.center.x + (i % 3 - 1) * top.extents.x * 0.6f,
+                    top.max.y,
+                    top.center.z + (i / 3 - 1) * top.extents.z * 0.6f);
+                tuft.transform.rotation = Quaternion.Euler(0f, i * 40f, 0f);
+                tuft.GetComponent<MeshFilter>().sharedMesh = _mesh;
+                tuft.GetComponent<MeshRenderer>().sharedMaterial = _material;
+            }
+            return true;
+        }
+
+        // The mesh and material of the first instanced grass clutter, as lh_dump clutter lists them.
+        private static bool FindGrass()
+        {
+            if (_mesh != null && _material != null) return true;
+            ClutterSystem cs = ClutterSystem.instance;
+            if (cs == null || cs.m_clutter == null) return false;
+            foreach (ClutterSystem.Clutter c in cs.m_clutter)
+            {
+                if (c == null || c.m_prefab == null) continue;
+                string name = (string.IsNullOrEmpty(c.m_name) ? c.m_prefab.name : c.m_name) ?? "";
+                if (name.IndexOf("grass", StringComparison.OrdinalIgnoreCase) < 0) continue;
+                InstanceRenderer ir = c.m_prefab.GetComponentInChildren<InstanceRenderer>(true);
+                if (ir == null || ir.m_mesh == null || ir.m_material == null) continue;
+                _mesh = ir.m_mesh;
+                _material = ir.m_material;
+                return true;
+            }
+            return false;
         }
     }
 }

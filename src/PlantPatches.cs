@@ -63,7 +63,7 @@ namespace LeviathanHall
         }
 
         /// <summary>
-        /// Only NotCultivated and WrongBiome become Healthy, on hall soil or while
+        /// Only NotCultivated, WrongBiome, TooWet and NoAttachPiece become Healthy, on hall soil or while
         /// PlacementPatch.PlanterInPlay is set; every other status passes through unchanged.
         /// </summary>
         [HarmonyPatch(typeof(Plant), nameof(Plant.GetStatus))]
@@ -72,7 +72,8 @@ namespace LeviathanHall
             static void Postfix(Plant __instance, ref Plant.Status __result)
             {
                 if (__result == Plant.Status.Healthy) return;
-                if (__result != Plant.Status.NotCultivated && __result != Plant.Status.WrongBiome) return;
+                if (__result != Plant.Status.NotCultivated && __result != Plant.Status.WrongBiome
+                    && __result != Plant.Status.TooWet && __result != Plant.Status.NoAttachPiece) return;
                 if (!OnSoil(__instance) && !PlacementPatch.PlanterInPlay) return;
                 __result = Plant.Status.Healthy;
             }
@@ -108,7 +109,7 @@ namespace LeviathanHall
             }
         }
 
-        // A crop on hall soil that only fails on biome or cultivation is healthy, unless it
+        // A crop on hall soil that only fails on biome, cultivation, wetness or its attach piece is healthy, unless it
         // needs something to attach to and finds nothing.
         [HarmonyPatch(typeof(Plant), nameof(Plant.UpdateHealth))]
         internal static class HealthPatch
@@ -118,8 +119,8 @@ namespace LeviathanHall
                 // Unlike the other postfixes, this one ignores PlacementPatch.PlanterInPlay, so
                 // the plant must be on soil itself.
                 if (__instance.m_status == Plant.Status.Healthy) return;
-                if (__instance.m_status != Plant.Status.NotCultivated &&
-                    __instance.m_status != Plant.Status.WrongBiome) return;
+                if (__instance.m_status != Plant.Status.NotCultivated && __instance.m_status != Plant.Status.WrongBiome
+                    && __instance.m_status != Plant.Status.TooWet && __instance.m_status != Plant.Status.NoAttachPiece) return;
                 if (!OnSoil(__instance)) return;
 
                 // GetClosestAttachPosRot writes position, rotation and normal straight into the

@@ -1,0 +1,193 @@
+// Stand-in for the engine's rendering side: renderers with their materials and bounds, materials, shaders,
+// meshes, cameras, LOD groups, particles and audio. Nothing is drawn; the state is kept and reported.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.Rendering;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+}
+
+namespace UnityEngine
+{
+    public enum LODFadeMode { None, CrossFade, SpeedTree }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+
+    public partial class Shader : Object
+    {
+        internal static readonly List<Shader> Loaded = new List<Shader>();
+        static readonly (string name, ShaderPropertyType type)[] Standard = { ("_Color", ShaderPropertyType.Color), ("_MainTex", ShaderPropertyType.Texture), ("_Glossiness", ShaderPropertyType.Range) };
+        readonly (string name, ShaderPropertyType type)[] m_props;
+        Shader(string name, (string, ShaderPropertyType)[] props) { this.name = name; m_props = props; Loaded.Add(this); }
+
+        /// <summary>The named shader; every shader here has the standard colour, texture and gloss properties.</summary>
+        public static Shader Find(string name) => Loaded.FirstOrDefault(s => s.name == name) ?? new Shader(name, Standard);
+        public int GetPropertyCount() => m_props.Length;
+        public string GetPropertyName(int i) => m_props[i].name;
+        public ShaderPropertyType GetPropertyType(int i) => m_props[i].type;
+        public int FindPropertyIndex(string n) => Array.FindIndex(m_props, p => p.name == n);
+        public static int PropertyToID(string n) => n.GetHashCode();
+    }
+
+    public partial class Texture : Object { public int width = 64, height = 64; }
+    public partial class Texture2D : Texture { public Texture2D(int w, int h) { width = w; height = h; } }
+    public partial class Sprite : Object { public Texture2D texture; }
+    public partial class Font : Object { }
+
+    public partial class Material : Object
+    {
+        internal static readonly List<WeakReference<Material>> LoadedRefs = new List<WeakReference<Material>>();
+        internal static IEnumerable<Material> Loaded { get { foreach (var w in LoadedRefs) if (w.TryGetTarget(out Material m)) yield return m; } }
+        readonly Dictionary<string, Color> m_colors = new Dictionary<string, Color>();
+        readonly Dictionary<string, float> m_floats = new Dictionary<string, float>();
+        readonly Dictionary<string, Texture> m_textures = new Dictionary<string, Texture>();
+        public Shader shader;
+        public int renderQueue = 2000;
+
+        public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : "Material"; LoadedRefs.Add(new WeakReference<Material>(this)); }
+        public Material(Material source) : this(source.shader)
+        {
+            name = source.name;
+            renderQueue = source.renderQueue;
+            foreach (var p in source.m_colors) m_colors[p.Key] = p.Value;
+            foreach (var p in source.m_floats) m_floats[p.Key] = p.Value;
+            foreach (var p in source.m_textures) m_textures[p.Key] = p.Value;
+        }
+
+        public bool HasProperty(string n) => shader != null && shader.FindPropertyIndex(n) >= 0;
+        public void SetColor(string n, Color c) => m_colors[n] = c;
+        public Color GetColor(string n) => m_colors.TryGetValue(n, out Color c) ? c : Color.white;
+        public void SetFloat(string n, float v) => m_floats[n] = v;
+        public float GetFloat(string n) => m_floats.TryGetValue(n, out float v) ? v : 0f;
+        public void SetTexture(string n, Texture t) => m_textures[n] = t;
+        public Texture GetTexture(string n) => m_textures.TryGetValue(n, out Texture t) ? t : null;
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public void EnableKeyword(string k) { }
+        public void DisableKeyword(string k) { }
+    }
+
+    public partial class Mesh : Object
+    {
+        public Bounds bounds = new Bounds(Vector3.zero, Vector3.one);
+        public int vertexCount = 24, subMeshCount = 1;
+        public bool isReadable = true;
+    }
+
+    public partial class MeshFilter : Component { public Mesh sharedMesh; public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } }
+
+    public partial class Renderer : Component
+    {
+        public bool enabled = true, forceRenderingOff, receiveShadows = true;
+        public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
+        public Material[] m_materials = new Material[0];
+        /// <summary>The renderer's box in its own space; its world bounds follow the transform.</summary>
+        public Bounds localBounds = new Bounds(Vector3.zero, Vector3.one);
+        [NonSerialized] bool m_ownMaterials;
+
+        public Material[] sharedMaterials { get => (Material[])m_materials.Clone(); set { m_materials = value ?? new Material[0]; m_ownMaterials = false; } }
+        public Material sharedMaterial { get => m_materials.Length > 0 ? m_materials[0] : null; set => sharedMaterials = new[] { value }; }
+        /// <summary>Reading gives the renderer its own copies, once, as the engine does.</summary>
+        public Material[] materials
+        {
+            get
+            {
+                if (!m_ownMaterials) { m_materials = m_materials.Select(m => m == null ? null : new Material(m) { name = m.name + " (Instance)" }).ToArray(); m_ownMaterials = true; }
+                return (Material[])m_materials.Clone();
+            }
+            set { m_materials = value ?? new Material[0]; m_ownMaterials = true; }
+        }
+        public Material material { get => materials.FirstOrDefault(); set => materials = new[] { value }; }
+        public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
+        public bool isPartOfStaticBatch => false;
+        public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
+        public Bounds bounds
+        {
+            get
+            {
+                Transform t = transform;
+                Vector3 e = localBounds.extents;
+                var b = new Bounds(t.TransformPoint(localBounds.center), Vector3.zero);
+                for (int i = 0; i < 8; i++)
+                    b.Encapsulate(t.TransformPoint(localBounds.center + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
+                return b;
+            }
+        }
+    }
+
+    public partial class MeshRenderer : Renderer { }
+    public partial class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh; }
+    public partial class ParticleSystemRenderer : Renderer { }
+
+    public partial class Camera : Behaviour
+    {
+        static readonly List<Camera> s_cameras = new List<Camera>();
+        public float fieldOfView = 65f, nearClipPlane = 0.3f, farClipPlane = 1000f, aspect = 16f / 9f;
+        public float[] layerCullDistances = new float[32];
+        public int cullingMask = ~0;
+        public Camera() { s_cameras.Add(this); }
+        /// <summary>The first live, enabled camera tagged MainCamera.</summary>
+        public static Camera main { get { s_cameras.RemoveAll(c => c == null); return s_cameras.FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera")); } }
+        public Ray ScreenPointToRay(Vector3 p) => new Ray(transform.position, transform.forward);
+        public Ray ViewportPointToRay(Vector3 p) => new Ray(transform.position, transform.forward);
+        public Vector3 WorldToScreenPoint(Vector3 p) => transform.InverseTransformPoint(p);
+    }
+
+    public partial struct LOD
+    {
+        public float screenRelativeTransitionHeight, fadeTransitionWidth;
+        public Renderer[] renderers;
+        public LOD(float height, Renderer[] renderers) { screenRelativeTransitionHeight = height; fadeTransitionWidth = 0f; this.renderers = renderers; }
+    }
+
+    public partial class LODGroup : Component
+    {
+        public bool enabled = true, animateCrossFading;
+        public LODFadeMode fadeMode = LODFadeMode.None;
+        public float size = 1f;
+        public Vector3 localReferencePoint = Vector3.zero;
+        public LOD[] m_lods = new LOD[0];
+        public int lodCount => m_lods.Length;
+        public LOD[] GetLODs() => (LOD[])m_lods.Clone();
+        public void SetLODs(LOD[] lods) => m_lods = (LOD[])(lods ?? new LOD[0]).Clone();
+        public void RecalculateBounds() { }
+        public void ForceLOD(int index) { }
+    }
+
+    public partial class ParticleSystem : Component
+    {
+        public partial struct MainModule { internal ParticleSystem m_system; public float simulationSpeed { get => m_system.m_speed; set => m_system.m_speed = value; } }
+        [NonSerialized] bool m_playing;
+        [NonSerialized] internal float m_speed = 1f;
+        public MainModule main => new MainModule { m_system = this };
+        public bool isPlaying => m_playing;
+        public bool isStopped => !m_playing;
+        public bool IsAlive(bool withChildren = true) => m_playing;
+        public void Play() => m_playing = true;
+        public void Play(bool withChildren) => m_playing = true;
+        public void Stop() => m_playing = false;
+        public void Stop(bool withChildren) => m_playing = false;
+        public void Stop(bool withChildren, ParticleSystemStopBehavior behavior) => m_playing = false;
+        public void Clear() { }
+        public void Emit(int count) { }
+    }
+
+    public partial class AudioClip : Object { public float length = 1f; }
+    public partial class AudioSource : Behaviour
+    {
+        public AudioClip clip;
+        public float volume = 1f, pitch = 1f, time;
+        public bool loop, playOnAwake = true;
+        [NonSerialized] bool m_playing;
+        public bool isPlaying => m_playing;
+        public void Play() => m_playing = true;
+        public void Stop() => m_playing = false;
+        public void Pause() => m_playing = false;
+        public void PlayOneShot(AudioClip c, float volumeScale = 1f) { }
+    }
+
+    public partial class Light : Behaviour { public float intensity = 1f, range = 10f; public Color color = Color.white; }
+    public partial class Animator : Behaviour { public void SetBool(string n, bool v) { } public void SetTrigger(string n) { } public void SetFloat(string n, float v) { } public float speed = 1f; }
+}
