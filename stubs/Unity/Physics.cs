@@ -23,14 +23,18 @@ namespace UnityEngine
         {
             get
             {
-                Bounds local = LocalBox;
-                Transform t = transform;
-                var b = new Bounds(t.TransformPoint(local.center), Vector3.zero);
-                Vector3 e = local.extents;
-                for (int i = 0; i < 8; i++)
-                    b.Encapsulate(t.TransformPoint(local.center + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
-                return b;
+                return Box(transform, LocalBox);
             }
+        }
+        /// <summary>The world box around a local box carried by the transform.</summary>
+        internal static Bounds Box(Transform t, Bounds local)
+        {
+            Vector3 pos = t.position, scale = t.lossyScale;
+            Quaternion rot = t.rotation;
+            Vector3 c = pos + rot * Vector3.Scale(scale, local.center);
+            Vector3 ex = rot * new Vector3(scale.x * local.extents.x, 0, 0), ey = rot * new Vector3(0, scale.y * local.extents.y, 0), ez = rot * new Vector3(0, 0, scale.z * local.extents.z);
+            var e = new Vector3(Math.Abs(ex.x) + Math.Abs(ey.x) + Math.Abs(ez.x), Math.Abs(ex.y) + Math.Abs(ey.y) + Math.Abs(ez.y), Math.Abs(ex.z) + Math.Abs(ey.z) + Math.Abs(ez.z));
+            return new Bounds(c, e * 2f);
         }
         public Vector3 ClosestPoint(Vector3 p) => bounds.ClosestPoint(p);
         public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);

@@ -103,18 +103,7 @@ namespace UnityEngine
         public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
         public bool isPartOfStaticBatch => false;
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public Bounds bounds
-        {
-            get
-            {
-                Transform t = transform;
-                Vector3 e = localBounds.extents;
-                var b = new Bounds(t.TransformPoint(localBounds.center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                    b.Encapsulate(t.TransformPoint(localBounds.center + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
-                return b;
-            }
-        }
+        public Bounds bounds => Collider.Box(transform, localBounds);
     }
 
     public partial class MeshRenderer : Renderer { }
