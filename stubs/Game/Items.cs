@@ -1,4 +1,4 @@
-// Stand-in for the game's items: item drops and their data, the player's inventory, the item database and piece tables.
+// Stand-in for the game's items: item drops and their data, the player's inventory, the item database with its recipes, and piece tables.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -217,10 +217,19 @@ public partial class Inventory
     }
 }
 
+// How an item is made: at which station, from what.
+public partial class Recipe
+{
+    public ItemDrop m_item;
+    public CraftingStation m_craftingStation;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
+}
+
 public partial class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
+    public List<Recipe> m_recipes = new List<Recipe>();
 
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }

@@ -36,6 +36,8 @@ public static partial class VanillaPrefabs
         GameObject leave = Effect("fx_leviathan_leave");
         GameObject produce = Effect("fx_smelter_produce");
         into.AddRange(new[] { waterImpact, reaction, leave, produce });
+        foreach (GameObject go in into)
+            if (go != null && go.GetComponent<Ship>() != null) go.GetComponent<Ship>().m_waterImpactEffect = Effects(waterImpact);
 
         Color stone = new Color(0.55f, 0.55f, 0.55f), wood = new Color(0.45f, 0.3f, 0.15f);
         into.Add(Building("stone_floor_2x2", "Stone floor 2x2", WearNTear.MaterialType.Stone, new Vector3(2f, 0.5f, 2f), new Vector3(0f, 0.25f, 0f), stone, Cost(("Stone", 6))));
@@ -49,6 +51,9 @@ public static partial class VanillaPrefabs
         heat.size = new Vector3(0.6f, 0.6f, 0.6f);
         fire.AddComponent<EffectArea>().m_type = EffectArea.Type.Burning | EffectArea.Type.Heat | EffectArea.Type.Fire;
         into.Add(torch);
+        GameObject bench = Building("piece_workbench", "Workbench", WearNTear.MaterialType.Wood, new Vector3(2f, 1f, 1f), new Vector3(0f, 0.5f, 0f), wood, Cost(("Wood", 10)));
+        bench.AddComponent<CraftingStation>();
+        into.Add(bench);
 
         GameObject Station(string name, string title, WearNTear.MaterialType material, Piece.Requirement[] cost, (string from, string to)[] conversions,
             string fuel, int maxOre, int maxFuel, int fuelPerProduct, float secPerProduct, bool spawnStack)

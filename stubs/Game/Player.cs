@@ -529,6 +529,7 @@ public partial class Player : Humanoid
         Transform g = m_placementGhost.transform;
         GameObject go = UnityEngine.Object.Instantiate(piece.gameObject, g.position, g.rotation);
         Piece placed = go.GetComponent<Piece>();
+        if (placed != null && placed.m_nview != null && placed.m_nview.IsValid()) placed.m_nview.GetZDO().Set(ZDOVars.s_creatorName, GetPlayerName());
         if (placed != null) placed.SetCreator(GetPlayerID());
         TerrainOp op = go.GetComponent<TerrainOp>();
         if (op != null) op.OnPlaced();

@@ -51,6 +51,15 @@ namespace StandIn
             }
             ZNetScene.ResetWorld(s_prefabs);
             Heightmap.CreateIsland();
+            // The ground cover: one grass clutter, drawn instanced from its prefab's mesh and material.
+            var clutter = new GameObject("_ClutterSystem");
+            var grass = new GameObject("grass");
+            grass.SetActive(false);
+            grass.transform.SetParent(clutter.transform, false);
+            InstanceRenderer grassRenderer = grass.AddComponent<InstanceRenderer>();
+            grassRenderer.m_mesh = new Mesh { name = "grass" };
+            grassRenderer.m_material = new Material(Shader.Find("Standard")) { name = "grass" };
+            clutter.AddComponent<ClutterSystem>().m_clutter.Add(new ClutterSystem.Clutter { m_name = "grass", m_prefab = grass, m_instanced = true, m_biome = Heightmap.Biome.Meadows });
             new GameObject("_ObjectDB").AddComponent<ObjectDB>().m_items.AddRange(s_prefabs.Where(p => p.GetComponent<ItemDrop>() != null));
             GameGui.Create();
             Jotunn.Main.OnWorldReady();

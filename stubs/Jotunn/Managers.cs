@@ -121,6 +121,15 @@ namespace Jotunn.Managers
                 drop.m_itemData.m_dropPrefab = prefab;
                 if (!db.m_items.Contains(prefab)) db.m_items.Add(prefab);
                 PrefabManager.AddToScene(prefab);
+                if (custom.Config.CraftingStation == null || db.m_recipes.Exists(r => r.m_item == drop)) continue;
+                GameObject station = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(custom.Config.CraftingStation) : null;
+                var resources = new List<Piece.Requirement>();
+                foreach (var r in custom.Config.Requirements ?? new Configs.RequirementConfig[0])
+                {
+                    Piece.Requirement req = r?.Resolve();
+                    if (req != null) resources.Add(req);
+                }
+                db.m_recipes.Add(new Recipe { m_item = drop, m_craftingStation = station != null ? station.GetComponent<CraftingStation>() : null, m_resources = resources.ToArray() });
             }
         }
     }

@@ -155,10 +155,13 @@ namespace UnityEngine
             return true;
         }
 
+        static bool Within(Bounds b, Vector3 p) => p.x > b.min.x && p.x < b.max.x && p.y > b.min.y && p.y < b.max.y && p.z > b.min.z && p.z < b.max.z;
+
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             var hits = new List<RaycastHit>();
-            foreach (Collider c in Candidates(mask, q)) if (Hit(c, origin, direction, maxDistance, out RaycastHit h)) hits.Add(h);
+            // As the engine's: a collider the ray starts inside is not reported.
+            foreach (Collider c in Candidates(mask, q)) if (Hit(c, origin, direction, maxDistance, out RaycastHit h) && !(h.distance == 0f && Within(c.bounds, origin))) hits.Add(h);
             return hits.OrderBy(h => h.distance).ToArray();
         }
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers) => RaycastAll(ray.origin, ray.direction, maxDistance, mask);
