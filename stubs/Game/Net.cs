@@ -257,7 +257,7 @@ public partial class ZNet : MonoBehaviour
 
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
-    void Update() { ZDOMan.instance?.Update(); }
+    void Update() { ZDOMan.instance?.Update(); ZRoutedRpc.instance?.Deliver(); }
 
     public bool IsServer() => true;
     public bool IsDedicated() => false;
@@ -276,13 +276,14 @@ public partial class ZNet : MonoBehaviour
     }
 }
 
-// Routed calls: with the server as the only peer, a call to it or to everybody is delivered here at once.
+// Routed calls: with the server as the only peer, a call to it or to everybody goes out with the network's next update.
 public partial class ZRoutedRpc
 {
     public static ZRoutedRpc instance;
     public const long Everybody = 0L;
     readonly bool m_server;
     readonly Dictionary<string, Delegate> m_functions = new Dictionary<string, Delegate>();
+    readonly Queue<(string, object[])> m_pending = new Queue<(string, object[])>();
 
     public ZRoutedRpc(bool server)
     {
@@ -300,8 +301,22 @@ public partial class ZRoutedRpc
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
+        if (targetPeerID == Everybody || targetPeerID == ZNet.GetUID()) m_pending.Enqueue((methodName, parameters));
+    }
+
+    /// <summary>Hands the calls sent since the last update to their handlers, in order.</summary>
+    internal void Deliver()
+    {
+        for (int n = m_pending.Count; n > 0; n--)
+        {
+            (string name, object[] parameters) = m_pending.Dequeue();
+            Handle(name, parameters);
+        }
+    }
+
+    void Handle(string methodName, object[] parameters)
+    {
         long self = ZNet.GetUID();
-        if (targetPeerID != Everybody && targetPeerID != self) return;
         if (!m_functions.TryGetValue(methodName, out Delegate f)) return;
         parameters = parameters ?? new object[0];
         var args = new object[parameters.Length + 1];

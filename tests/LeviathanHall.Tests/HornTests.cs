@@ -203,6 +203,9 @@ namespace LeviathanHall.Tests
                 World.Run("equip LH_binding_horn", "wait 1");
                 Assert.False(Hall.IsStowed(Host(id)));
                 Assert.Equal(30f, Host(id).GetPosition().y);
+
+                Assert.Contains("[HUD] It will not go under while you are standing on it.", World.Run("wait 11", "goto 0 185", "unequip LH_binding_horn", "wait 1"));
+                Assert.True(Horn().m_equipped);
                 return 0;
             });
         }
