@@ -39,7 +39,7 @@ public partial class EffectList
 public partial class EffectArea
 {
     [Flags]
-    public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16, NoMonsters = 32, WarmCozyArea = 64 }
+    public enum Type { None = 0, Heat = 1, Fire = 2, Burning = 4, NoMonsters = 8 }
 
     public static readonly List<KeyValuePair<Bounds, EffectArea>> s_BurningAreas = new List<KeyValuePair<Bounds, EffectArea>>();
     public static readonly List<KeyValuePair<Bounds, EffectArea>> s_noMonsterAreas = new List<KeyValuePair<Bounds, EffectArea>>();

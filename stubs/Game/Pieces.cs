@@ -12,6 +12,8 @@ public partial class Piece
 {
     public string m_name = "";
     public string m_description = "";
+    // The build menu's tab the piece is listed under.
+    public string m_category = "Misc";
     public CraftingStation m_craftingStation;
     public bool m_groundOnly, m_groundPiece, m_cultivatedGroundOnly, m_noInWater, m_waterPiece;
     public Requirement[] m_resources = new Requirement[0];

@@ -72,6 +72,7 @@ namespace Jotunn.Managers
                 {
                     if (custom.Config.Name != null) piece.m_name = custom.Config.Name;
                     if (custom.Config.Description != null) piece.m_description = custom.Config.Description;
+                    if (custom.Config.Category != null) piece.m_category = custom.Config.Category;
                     var resources = new List<Piece.Requirement>();
                     foreach (var r in custom.Config.Requirements ?? new Configs.RequirementConfig[0])
                     {

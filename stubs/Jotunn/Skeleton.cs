@@ -1,4 +1,5 @@
-// Placeholder declarations of Jotunn's types (all partial).
+// Stand-in for Jotunn's main class, logger, compatibility attribute and the declarations of its managers,
+// entities and configs, whose members live in the files beside this one.
 namespace Jotunn { public partial class Main { public const string ModGuid = "com.jotunn.jotunn"; } public static partial class Logger {} }
 namespace Jotunn.Utils { public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod } public enum VersionStrictness { None, Major, Minor, Patch }
   [System.AttributeUsage(System.AttributeTargets.Class)] public class NetworkCompatibility : System.Attribute { public NetworkCompatibility(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) {} } }

@@ -253,7 +253,7 @@ namespace UnityEngine
             var list = new List<FieldInfo>();
             for (Type x = t; x != null && x != typeof(object); x = x.BaseType)
                 foreach (FieldInfo fi in x.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if ((fi.IsPublic || fi.IsDefined(typeof(SerializeField))) && !fi.IsNotSerialized && !fi.IsInitOnly) list.Add(fi);
+                    if ((fi.IsPublic || fi.IsDefined(typeof(SerializeField))) && !fi.IsDefined(typeof(NonSerializedAttribute)) && !fi.IsInitOnly) list.Add(fi);
             return s_fields[t] = list.ToArray();
         }
 

@@ -38,6 +38,7 @@ namespace LeviathanHall.Tests
                 Assert.NotNull(hall.GetComponent<HallProcessor>());
                 Assert.NotNull(hall.GetComponent<Smelter>());
                 Assert.Null(vanilla.GetComponent<HallProcessor>());
+                Assert.Equal(Plugin.BuildCategory, hall.GetComponent<Piece>().m_category);
                 Assert.Equal(vanilla.GetComponent<Piece>().m_resources.Select(r => (r.m_resItem.name, r.m_amount, r.m_recover)),
                     hall.GetComponent<Piece>().m_resources.Select(r => (r.m_resItem.name, r.m_amount, r.m_recover)));
             }
