@@ -214,7 +214,7 @@ public static partial class VanillaPrefabs
         return go;
     }
 
-    // The leviathan: a long back above the water line, mineable, with growth and a rock on it.
+    // The leviathan: a long back standing 6.5 m out of the water, mineable, with growth and a rock on it.
     static GameObject LeviathanPrefab(GameObject reaction, GameObject leave)
     {
         GameObject go = Held("Leviathan", "Default");
@@ -223,17 +223,17 @@ public static partial class VanillaPrefabs
         Rigidbody body = go.AddComponent<Rigidbody>();
         body.useGravity = false;
         body.mass = 5000f;
-        Solid(go, new Vector3(10f, 5f, 30f), new Vector3(0f, -1f, 0f), new Color(0.3f, 0.3f, 0.35f));
+        Solid(go, new Vector3(10f, 10f, 30f), new Vector3(0f, 1.5f, 0f), new Color(0.3f, 0.3f, 0.35f));
         Leviathan lev = go.AddComponent<Leviathan>();
         lev.m_reactionEffects = Effects(reaction);
         lev.m_leaveEffects = Effects(leave);
         go.AddComponent<MineRock>().m_name = "Leviathan";
         var green = new Color(0.2f, 0.4f, 0.15f);
-        Solid(Child(go, "Pine_Small", new Vector3(3f, 1.5f, 6f)), new Vector3(0.5f, 4f, 0.5f), new Vector3(0f, 2f, 0f), green);
-        Solid(Child(go, "Pine_Small (1)", new Vector3(-3f, 1.5f, -4f)), new Vector3(0.5f, 4f, 0.5f), new Vector3(0f, 2f, 0f), green);
-        Solid(Child(go, "Bush_a", new Vector3(1.5f, 1.5f, -9f)), new Vector3(1.5f, 1f, 1.5f), new Vector3(0f, 0.5f, 0f), green);
-        Solid(Child(go, "tree_stub", new Vector3(-2f, 1.5f, 10f)), new Vector3(0.6f, 0.5f, 0.6f), new Vector3(0f, 0.25f, 0f), green);
-        Solid(Child(go, "rock_back", new Vector3(0f, 1.5f, 0f)), new Vector3(3f, 0.6f, 4f), new Vector3(0f, 0.3f, 0f), new Color(0.4f, 0.4f, 0.4f));
+        Solid(Child(go, "Pine_Small", new Vector3(3f, 6.5f, 6f)), new Vector3(0.5f, 4f, 0.5f), new Vector3(0f, 2f, 0f), green);
+        Solid(Child(go, "Pine_Small (1)", new Vector3(-3f, 6.5f, -4f)), new Vector3(0.5f, 4f, 0.5f), new Vector3(0f, 2f, 0f), green);
+        Solid(Child(go, "Bush_a", new Vector3(1.5f, 6.5f, -9f)), new Vector3(1.5f, 1f, 1.5f), new Vector3(0f, 0.5f, 0f), green);
+        Solid(Child(go, "tree_stub", new Vector3(-2f, 6.5f, 10f)), new Vector3(0.6f, 0.5f, 0.6f), new Vector3(0f, 0.25f, 0f), green);
+        Solid(Child(go, "rock_back", new Vector3(0f, 6.5f, 0f)), new Vector3(3f, 0.6f, 4f), new Vector3(0f, 0.3f, 0f), new Color(0.4f, 0.4f, 0.4f));
         return go;
     }
 }

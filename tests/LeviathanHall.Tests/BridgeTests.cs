@@ -20,8 +20,9 @@ namespace LeviathanHall.Tests
         /// <summary>Lays one sea foundation on the summoned leviathan's back; its hall id.</summary>
         static string Build()
         {
-            World.Run("give Hammer", "give Stone 10", "give Wood 10", "goto 0 185", "place LH_sea_foundation 0 31 181");
             Leviathan lev = UnityEngine.Object.FindObjectsByType<Leviathan>(FindObjectsSortMode.None).Single();
+            World.Run("give Hammer", "give Stone 10", "give Wood 10", HallSetup.Goto(HallSetup.Back(lev, 0f, 0f)),
+                "place LH_sea_foundation " + HallSetup.At(HallSetup.Back(lev, 0f, -4f)));
             return Hall.GetId(lev.m_nview.GetZDO());
         }
 

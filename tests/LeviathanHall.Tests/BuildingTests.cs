@@ -18,7 +18,7 @@ namespace LeviathanHall.Tests
         internal static Leviathan Leviathan() => Object.FindObjectsByType<Leviathan>(FindObjectsSortMode.None).FirstOrDefault();
 
         /// <summary>A point on the top of the leviathan's back, dx to starboard and dz ahead of its middle (the stand-in's back is 10 m wide, 30 m long).</summary>
-        internal static Vector3 Back(Leviathan lev, float dx, float dz) => lev.transform.position + new Vector3(dx, 1.5f, dz);
+        internal static Vector3 Back(Leviathan lev, float dx, float dz) => lev.transform.position + new Vector3(dx, 6.5f, dz);
 
         /// <summary>"x y z" for host lines.</summary>
         internal static string At(Vector3 p) => string.Format(CultureInfo.InvariantCulture, "{0:0.###} {1:0.###} {2:0.###}", p.x, p.y, p.z);
@@ -243,8 +243,8 @@ namespace LeviathanHall.Tests
             // The first sweep comes 45 s after the world started.
             for (int i = 0; i < 12 && !HallSetup.Trace(lev).Any(l => l.Contains("LEDGER ")); i++) World.Run("wait 5");
             string[] trace = HallSetup.Trace(lev);
-            Assert.Contains(trace, l => l.Contains("HAMMER ") && l.Contains(": took down 'wood_floor' home (0.0, 1.5, -12.0), built by Player"));
-            Assert.Contains(trace, l => l.Contains("BROKE ") && l.Contains("'wood_floor' home (-2.0, 1.5, -10.0)") && l.Contains("was destroyed without a hammer"));
+            Assert.Contains(trace, l => l.Contains("HAMMER ") && l.Contains(": took down 'wood_floor' home (0.0, 6.5, -12.0), built by Player"));
+            Assert.Contains(trace, l => l.Contains("BROKE ") && l.Contains("'wood_floor' home (-2.0, 6.5, -10.0)") && l.Contains("was destroyed without a hammer"));
             Assert.Equal(2, trace.Count(l => l.Contains("GONE ") && l.Contains("- 'wood_floor'")));
             Assert.Contains(trace, l => l.Contains("LEDGER ") && l.Contains(": 1 piece(s) on the register"));
         }

@@ -9,13 +9,21 @@ namespace LeviathanHall.Tests
     /// <summary>Issue 10: lh_dump, lh_catalogue, lh_holes and lh_probe.</summary>
     public class DiagnosticsTests
     {
-        /// <summary>A willing leviathan off the shore with three foundations on its back (homes 5.6, 5.6 and 9.1 m out), the player on it.</summary>
-        static string Hall()
+        /// <summary>A willing leviathan off the shore with three foundations on its back, 2 m to either side 5 m aft of its middle
+        /// and one 9 m aft (homes 8.4, 8.4 and 11.1 m out), the player on it; the leviathan.</summary>
+        static Leviathan Hall()
         {
             World.Fresh();
-            return World.Run("lh_summon willing", "goto 0 180", "give Stone 50", "give Wood 50", "give Hammer", "equip Hammer",
-                "place LH_sea_foundation 2 31.5 180", "place LH_sea_foundation -2 31.5 180", "place LH_sea_foundation 0 31.5 176");
+            World.Run("lh_summon willing");
+            Leviathan lev = HallSetup.Leviathan();
+            World.Run(HallSetup.Goto(HallSetup.Back(lev, 0f, -5f)), "give Stone 50", "give Wood 50", "give Hammer", "equip Hammer",
+                "place LH_sea_foundation " + HallSetup.At(HallSetup.Back(lev, 2f, -5f)), "place LH_sea_foundation " + HallSetup.At(HallSetup.Back(lev, -2f, -5f)),
+                "place LH_sea_foundation " + HallSetup.At(HallSetup.Back(lev, 0f, -9f)));
+            return lev;
         }
+
+        /// <summary>The aft-most member: the one 9 m aft.</summary>
+        static WearNTear Aft() => Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None).OrderBy(w => w.transform.position.z).First();
 
         static string FileNamed(string output, string kind)
         {
@@ -24,6 +32,8 @@ namespace LeviathanHall.Tests
             Assert.True(File.Exists(m.Value), m.Value);
             return File.ReadAllText(m.Value);
         }
+
+        static string V(Vector3 v) => string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:0.00}, {1:0.00}, {2:0.00})", v.x, v.y, v.z);
 
         static int Count(string output, string pattern) => Regex.Matches(output, pattern, RegexOptions.Multiline).Count;
 
@@ -138,7 +148,7 @@ namespace LeviathanHall.Tests
         {
             Hall();
             // One member with no look switched on.
-            WearNTear blank = Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None).First(w => w.transform.position.z < 177f);
+            WearNTear blank = Aft();
             blank.m_new.SetActive(false);
             string output = World.Run("lh_holes");
             Assert.Contains("3 examined: 0 STALE RECORD(S) on this machine, 0 object(s) off the record they have.", output);
@@ -154,7 +164,7 @@ namespace LeviathanHall.Tests
         public void HolesFixClimbsTheLadderUntilTheMemberIsDrawn()
         {
             Hall();
-            WearNTear blank = Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None).First(w => w.transform.position.z < 177f);
+            WearNTear blank = Aft();
             blank.m_new.SetActive(false);
             string output = World.Run("lh_holes fix", "wait 1.5");
             Assert.Contains("1 piece(s) to treat.", output);
@@ -171,18 +181,18 @@ namespace LeviathanHall.Tests
             Hall();
             // Without a number the line is ten metres past the 95th percentile, but never under 30.
             string plain = World.Run("lh_holes prune");
-            Assert.Contains("3 member(s) with a recorded home. 95% of them sit within 9.1m; the furthest is 9.1m.", plain);
+            Assert.Contains("3 member(s) with a recorded home. 95% of them sit within 11.1m; the furthest is 11.1m.", plain);
             Assert.Contains("Treating anything beyond 30.0m as broken — pass a distance", plain);
             Assert.Contains("Nothing is beyond that.", plain);
 
-            string listed = World.Run("lh_holes prune 6");
-            Assert.Contains("Treating anything beyond 6.0m as broken (your number).", listed);
+            string listed = World.Run("lh_holes prune 10");
+            Assert.Contains("Treating anything beyond 10.0m as broken (your number).", listed);
             Assert.Contains("1 member(s) are past it — unrecoverable.", listed);
-            Assert.Contains("  LH_sea_foundation believes home is 9.1m away", listed);
+            Assert.Contains("  LH_sea_foundation believes home is 11.1m away", listed);
             Assert.Contains("'lh_holes prune 10 yes' would use a tighter line instead.", listed);
             Assert.Equal(3, Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None).Length);
 
-            Assert.Contains("Destroyed 1.", World.Run("lh_holes prune 6 yes"));
+            Assert.Contains("Destroyed 1.", World.Run("lh_holes prune 10 yes"));
             Assert.Equal(2, Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None).Length);
             Assert.Contains("2 examined:", World.Run("lh_holes"));
         }
@@ -190,19 +200,19 @@ namespace LeviathanHall.Tests
         [Fact]
         public void ProbeDescribesTheAimedMemberAndTestLiftsIt()
         {
-            Hall();
-            string output = World.Run("aim 2 31.7 180", "lh_probe");
+            Vector3 at = HallSetup.Back(Hall(), 2f, -5f);
+            string output = World.Run("aim " + HallSetup.At(at + new Vector3(0f, 0.2f, 0f)), "lh_probe");
             // The ray starts inside the player, who is not reported.
             Assert.DoesNotContain("Player", output);
             Assert.Matches(@"1\.9m  LH_sea_foundation \[hall member\]  collider 'LH_sea_foundation\(Clone\)' layer piece", output);
             Assert.Contains("[the leviathan]", output);
             Assert.Contains("FIRST THING HIT: LH_sea_foundation — ok. live renderers 1, actually drawn 1", output);
-            Assert.Contains("stands (2.00, 31.50, 180.00)", FileNamed(output, "probe"));
+            Assert.Contains("stands " + V(at), FileNamed(output, "probe"));
 
             string test = World.Run("lh_probe test", "wait 7");
             Assert.Contains("EXPERIMENT: lifting this LH_sea_foundation three metres by its transform only.", test);
             string experiment = FileNamed(test, "experiment");
-            Assert.Contains("EXPERIMENT on LH_sea_foundation at (2.00, 31.50, 180.00)", experiment);
+            Assert.Contains("EXPERIMENT on LH_sea_foundation at " + V(at), experiment);
             Assert.Contains("  VERDICT: The picture followed the object at once.", experiment);
         }
     }

@@ -20,10 +20,10 @@ namespace LeviathanHall.Tests
             World.Fresh();
             World.Run("lh_summon willing");
             lev = Object.FindObjectsByType<Leviathan>(FindObjectsSortMode.None).Single();
-            Vector3 mid = lev.transform.position;
-            World.Run(Goto(mid + new Vector3(0f, 0f, -7f)), "give Hammer", "give Stone 50", "give Wood 50", "give Cultivator", "give Barley 10",
-                "place LH_sea_foundation " + At(mid + new Vector3(3f, 1.5f, -7f)), "place LH_planter " + At(mid + new Vector3(3f, 2f, -7f)));
-            return mid + new Vector3(3f, 2.5f, -7f);
+            Vector3 back = HallSetup.Back(lev, 3f, -7f);
+            World.Run(Goto(back), "give Hammer", "give Stone 50", "give Wood 50", "give Cultivator", "give Barley 10",
+                "place LH_sea_foundation " + At(back), "place LH_planter " + At(back + new Vector3(0f, 0.5f, 0f)));
+            return back + new Vector3(0f, 1f, 0f);
         }
 
         static GameObject Planter() => Object.FindObjectsByType<PlanterSoil>(FindObjectsSortMode.None).Single().gameObject;
@@ -164,7 +164,7 @@ namespace LeviathanHall.Tests
         public void RescuePutsKnockedOffCropsBackOnTheirPlanter()
         {
             Vector3 top = HallWithPlanter(out Leviathan lev);
-            World.Run("place sapling_barley " + At(top), "lh_ripen");
+            Assert.Contains("0 crop(s) put back, 1 already in place.", World.Run("place sapling_barley " + At(top), "lh_ripen", "lh_rescue"));
             ZDO crop = Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None).Single().GetComponent<ZNetView>().GetZDO();
 
             crop.SetPosition(new Vector3(top.x, lev.transform.position.y, top.z));
@@ -198,6 +198,7 @@ namespace LeviathanHall.Tests
             Assert.Contains("Moving the hall 70m; 1 crop(s) will be forced to ripen mid-rise.", output);
             Assert.Contains("mid-rise: 1 forced, 0 ripened — expected 0.", output);
             Assert.Contains("after the rise: 1 ripened. Where they landed:", output);
+            Assert.Contains("Pickable_Barley at 7.5m above the leviathan — ok", output);
             Pickable ripe = Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None).Single();
             Assert.Equal(HallId(lev), HostOf(ripe));
             Assert.Equal(top.x + 70f, ripe.transform.position.x, 1);

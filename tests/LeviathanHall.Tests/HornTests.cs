@@ -25,8 +25,8 @@ namespace LeviathanHall.Tests
         static string BoundHall(out string output)
         {
             World.Fresh();
-            output = World.Run("lh_summon willing", "goto 0 185", "give Hammer", "give Wood 10", "give LH_binding_horn",
-                "place LH_sea_foundation 0 32 185", "key H");
+            output = World.Run("lh_summon willing", "goto 0 185", "give Hammer", "give Wood 10", "give LH_binding_horn");
+            output += World.Run("place LH_sea_foundation " + HallSetup.At(HallSetup.Back(HallSetup.Leviathan(), 0f, 0f)), "key H");
             return BindingHorn.GetBoundId(Horn());
         }
 
@@ -115,13 +115,15 @@ namespace LeviathanHall.Tests
         public void BringCarriesPassengersAndMooredBoats()
         {
             string id = BoundHall();
-            World.Run("spawn Wood 0.5 33 185.5", "spawn Karve 5 30 185", "goto 120 0", "key H", "click Bring it to me", "wait 4");
+            // The wood lies on the creature's back, clear of the deck.
+            Vector3 was = Host(id).GetPosition(), riding = HallSetup.Back(HallSetup.Leviathan(), 3f, -5f);
+            World.Run("spawn Wood " + HallSetup.At(riding), "spawn Karve 5 30 185", "goto 120 0", "key H", "click Bring it to me", "wait 4");
             Vector3 at = Host(id).GetPosition();
             string output = World.Run("wait 12");
             Assert.Contains("Set down 1 passenger(s) on the hall.", output);
             Assert.Contains("Brought 1 of 1 moored boat(s) along with hall", output);
             ItemDrop wood = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Single(d => d.name.StartsWith("Wood"));
-            Assert.True(Vector3.Distance(wood.transform.position, at + new Vector3(0.5f, 2.6f, 0.5f)) < 1f, "the wood rode along: " + wood.transform.position);
+            Assert.True(Vector3.Distance(wood.transform.position, at + riding - was) < 1f, "the wood rode along: " + wood.transform.position);
             Ship boat = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None).Single();
             Assert.True(Vector3.Distance(boat.transform.position, new Vector3(at.x + 5f, 30f, at.z)) < 1f, "the boat kept its mooring: " + boat.transform.position);
         }
@@ -133,7 +135,7 @@ namespace LeviathanHall.Tests
             Vector3 was = Host(id).GetPosition();
             World.Run("goto 0 0", "key H");
             Assert.Contains("[HUD] Too far inland — call it from the coast.", World.Run("click Bring it to me"));
-            World.Run("spawn Player 0 33 185", "goto 0 120", "key H");
+            World.Run("spawn Player " + HallSetup.At(Member(id).GetPosition() + Vector3.up), "goto 0 120", "key H");
             Assert.Contains("[HUD] Someone is standing on it. It will not leave without them.", World.Run("click Bring it to me"));
             Assert.False(Surfacing.Animating(id));
             Assert.Equal(was, Host(id).GetPosition());
