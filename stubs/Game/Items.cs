@@ -103,7 +103,6 @@ public partial class Inventory
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int SlotCount() => m_width * m_height;
-    public bool IsFull() => m_inventory.Count >= SlotCount();
 
     static bool Named(ItemDrop.ItemData item, string name) =>
         item != null && (item.m_dropPrefab != null && Utils.GetPrefabName(item.m_dropPrefab) == name || item.m_shared.m_name == name);

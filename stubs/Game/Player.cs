@@ -563,23 +563,6 @@ public partial class Player : Humanoid
     }
 }
 
-// A creature that can be tamed; the flag lives in its world record.
-public partial class Tameable : MonoBehaviour
-{
-    ZNetView m_nview;
-
-    void Awake() { m_nview = GetComponent<ZNetView>(); }
-
-    public bool IsTamed() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_tamed, false);
-
-    public void Tame()
-    {
-        if (m_nview == null || !m_nview.IsValid()) return;
-        m_nview.ClaimOwnership();
-        m_nview.GetZDO().Set(ZDOVars.s_tamed, true);
-    }
-}
-
 public partial class Ship : MonoBehaviour
 {
     public BoxCollider m_floatCollider;

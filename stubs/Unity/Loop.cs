@@ -184,8 +184,6 @@ namespace UnityEngine
     }
     public sealed partial class WaitForSeconds : YieldInstruction { internal float m_seconds, m_until; public WaitForSeconds(float seconds) { m_seconds = seconds; } }
     public partial class WaitForSecondsRealtime { internal float m_seconds, m_until; public WaitForSecondsRealtime(float time) { m_seconds = time; } }
-    public sealed partial class WaitForFixedUpdate : YieldInstruction { }
-    public sealed partial class WaitForEndOfFrame : YieldInstruction { }
     public abstract partial class CustomYieldInstruction { public abstract bool keepWaiting { get; } }
     public sealed partial class WaitUntil : CustomYieldInstruction { readonly Func<bool> m_p; public WaitUntil(Func<bool> p) { m_p = p; } public override bool keepWaiting => !m_p(); }
     public sealed partial class WaitWhile : CustomYieldInstruction { readonly Func<bool> m_p; public WaitWhile(Func<bool> p) { m_p = p; } public override bool keepWaiting => m_p(); }
@@ -195,11 +193,6 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float deltaTime => Frames.Step_;
         public static float fixedDeltaTime { get; set; } = Frames.Step_;
-        public static float unscaledTime => time;
-        public static float unscaledDeltaTime => Frames.Step_;
-        public static float fixedTime => time;
-        public static float realtimeSinceStartup => time;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
         internal static void Advance(float dt) { time += dt; frameCount++; }
     }
@@ -217,12 +210,6 @@ namespace UnityEngine
             if (s_fresh) { s_down.UnionWith(s_next); s_next.Clear(); s_fresh = false; }
         }
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKey(KeyCode key) => s_down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => false;
-        public static bool GetMouseButtonDown(int button) => false;
-        public static bool GetMouseButton(int button) => false;
-        public static bool anyKeyDown => s_down.Count > 0;
-        public static Vector3 mousePosition => Vector3.zero;
     }
 
     public enum KeyCode
@@ -242,7 +229,6 @@ namespace UnityEngine
         public static void LogWarning(object m) => System.Console.WriteLine("[Unity warning] " + m);
         public static void LogError(object m) => System.Console.WriteLine("[Unity error] " + m);
         public static void LogException(Exception e) => System.Console.WriteLine("[Unity error] " + e);
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float t = 0f) { }
     }
 
     public static partial class Resources
@@ -269,13 +255,5 @@ namespace UnityEngine
     {
         public static float lodBias = 2f;
         public static int maximumLODLevel;
-    }
-
-    public static partial class Application
-    {
-        public static bool isBatchMode => true;
-        public static bool isPlaying => true;
-        public static string persistentDataPath => System.IO.Directory.GetCurrentDirectory();
-        public static string version => "stand-in";
     }
 }

@@ -11,7 +11,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)] public class SerializeField : Attribute { }
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public partial class Object
     {
@@ -19,7 +18,6 @@ namespace UnityEngine
         [NonSerialized] readonly int m_id = ++s_nextId;
         [NonSerialized] internal bool m_destroyed;
         [NonSerialized] string m_name = "";
-        [NonSerialized] public HideFlags hideFlags;
 
         public virtual string name { get => m_name; set => m_name = value ?? ""; }
         public int GetInstanceID() => m_id;
@@ -116,7 +114,6 @@ namespace UnityEngine
         public Transform transform => m_transform;
         public bool activeSelf => m_active;
         public bool activeInHierarchy { get { for (Transform t = m_transform; t != null; t = t.m_parent) if (!t.m_gameObject.m_active) return false; return !m_destroyed; } }
-        public string CompareTagName => tag;
         public bool CompareTag(string t) => tag == t;
         public GameObject Find(string n) => null;
 
@@ -365,7 +362,6 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) => Frames.Start(this, routine);
         public void StopCoroutine(Coroutine c) { if (c != null) c.m_done = true; }
         public void StopCoroutine(IEnumerator routine) => Frames.Stop(this, routine);
-        public void StopAllCoroutines() => Frames.Stop(this, null);
         public void Invoke(string method, float time) => Frames.Invoke(this, method, time, -1f);
         public void InvokeRepeating(string method, float time, float repeat) => Frames.Invoke(this, method, time, repeat);
         public void CancelInvoke() => Frames.CancelInvoke(this, null);
@@ -384,8 +380,6 @@ namespace UnityEngine
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
-        public int childCount => m_children.Count;
-        public Transform GetChild(int i) => m_children[i];
         public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
         public Transform Find(string path)
         {
@@ -398,9 +392,6 @@ namespace UnityEngine
             return t;
         }
         public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.m_parent) if (t == p) return true; return false; }
-        public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
-        public void SetAsLastSibling() { if (m_parent != null) { m_parent.m_children.Remove(this); m_parent.m_children.Add(this); } }
-        public void SetAsFirstSibling() { if (m_parent != null) { m_parent.m_children.Remove(this); m_parent.m_children.Insert(0, this); } }
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -426,7 +417,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
         public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value; }
         public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
-        public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => m_localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
 
         public Vector3 position
@@ -446,25 +436,14 @@ namespace UnityEngine
         public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { m_localPosition = p; m_localRotation = r; }
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 s = lossyScale, l = Quaternion.Inverse(rotation) * (p - position);
             return new Vector3(Div(l.x, s.x), Div(l.y, s.y), Div(l.z, s.z));
         }
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public void Translate(Vector3 d) => position += rotation * d;
         public void Rotate(Vector3 euler) => m_localRotation = m_localRotation * Quaternion.Euler(euler);
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
         public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
         public void LookAt(Transform target) => LookAt(target.position);
     }

@@ -7,7 +7,6 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum RigidbodyConstraints { None = 0, FreezeAll = 126 }
     public enum ForceMode { Force, Impulse, VelocityChange, Acceleration }
 
     public partial class Collider : Component
@@ -37,7 +36,6 @@ namespace UnityEngine
             return new Bounds(c, e * 2f);
         }
         public Vector3 ClosestPoint(Vector3 p) => bounds.ClosestPoint(p);
-        public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
         public bool Raycast(Ray ray, out RaycastHit hit, float max) => Physics.Hit(this, ray.origin, ray.direction, max, out hit);
     }
 
@@ -68,11 +66,9 @@ namespace UnityEngine
     public partial class MeshCollider : Collider
     {
         public Mesh sharedMesh;
-        public bool convex;
         protected override Bounds LocalBox => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.one);
     }
 
-    public partial class TerrainCollider : Collider { }
 
     public partial struct RaycastHit
     {
@@ -87,14 +83,12 @@ namespace UnityEngine
     {
         public Vector3 origin, direction;
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-        public Vector3 GetPoint(float d) => origin + direction * d;
     }
 
     public static partial class Physics
     {
         public const int AllLayers = ~0;
         public const int DefaultRaycastLayers = ~4;
-        public const int IgnoreRaycastLayer = 4;
         public static Vector3 gravity = new Vector3(0, -9.81f, 0);
         public static bool queriesHitTriggers = true;
         public static void SyncTransforms() { }
@@ -116,7 +110,6 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 p, float r, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Candidates(mask, q).Where(c => c.bounds.SqrDistance(p) <= r * r).ToArray();
 
-        public static int OverlapSphereNonAlloc(Vector3 p, float r, Collider[] results, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(OverlapSphere(p, r, mask, q), results);
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity);
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
@@ -127,9 +120,7 @@ namespace UnityEngine
             return Candidates(mask, q).Where(c => c.bounds.Intersects(box)).ToArray();
         }
 
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(OverlapBox(center, halfExtents, orientation, mask, q), results);
 
-        static int Fill(Collider[] found, Collider[] results) { int n = Math.Min(found.Length, results.Length); Array.Copy(found, results, n); return n; }
 
         /// <summary>Where a ray enters the collider's box; a ray starting inside hits at its origin.</summary>
         internal static bool Hit(Collider c, Vector3 o, Vector3 d, float max, out RaycastHit hit)
@@ -175,9 +166,6 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers) => Raycast(origin, direction, out _, maxDistance, mask);
         public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers) => Raycast(ray.origin, ray.direction, out hit, maxDistance, mask);
 
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers) => Raycast(origin, direction, out hit, maxDistance, mask);
-        public static bool CheckSphere(Vector3 p, float r, int mask = AllLayers) => OverlapSphere(p, r, mask).Length > 0;
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
     }
 
     public partial struct LayerMask
@@ -195,7 +183,6 @@ namespace UnityEngine
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         public static int NameToLayer(string name) => string.IsNullOrEmpty(name) ? -1 : Array.IndexOf(Names, name);
         public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
-        public static int GetMask(params string[] names) { int m = 0; foreach (string n in names) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
     }
 
     public partial class Rigidbody : Component
@@ -203,23 +190,13 @@ namespace UnityEngine
         static readonly List<Rigidbody> s_bodies = new List<Rigidbody>();
         public bool isKinematic, useGravity = true, detectCollisions = true;
         public float mass = 1f, drag, angularDrag = 0.05f, maxAngularVelocity = 7f;
-        public RigidbodyConstraints constraints;
         [NonSerialized] public Vector3 linearVelocity, angularVelocity;
         public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.position;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Rigidbody() { s_bodies.Add(this); }
         public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
         public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force) { if (!isKinematic) linearVelocity += mode == ForceMode.Force || mode == ForceMode.Acceleration ? f * Time.fixedDeltaTime / (mode == ForceMode.Force ? mass : 1f) : f / (mode == ForceMode.Impulse ? mass : 1f); }
-        public void AddTorque(Vector3 t, ForceMode mode = ForceMode.Force) { }
-        public void AddForceAtPosition(Vector3 f, Vector3 p, ForceMode mode = ForceMode.Force) => AddForce(f, mode);
-        public Vector3 GetPointVelocity(Vector3 p) => linearVelocity;
-        public void Sleep() { linearVelocity = angularVelocity = Vector3.zero; }
-        public void WakeUp() { }
-        public bool IsSleeping() => linearVelocity == Vector3.zero;
 
         /// <summary>A physics step: each awake, non-kinematic body moves by its velocity.</summary>
         internal static void Simulate(float dt)

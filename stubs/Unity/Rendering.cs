@@ -28,12 +28,9 @@ namespace UnityEngine
         public string GetPropertyName(int i) => m_props[i].name;
         public ShaderPropertyType GetPropertyType(int i) => m_props[i].type;
         public int FindPropertyIndex(string n) => Array.FindIndex(m_props, p => p.name == n);
-        public static int PropertyToID(string n) => n.GetHashCode();
     }
 
-    public partial class Texture : Object { public int width = 64, height = 64; }
-    public partial class Texture2D : Texture { public Texture2D(int w, int h) { width = w; height = h; } }
-    public partial class Sprite : Object { public Texture2D texture; }
+    public partial class Sprite : Object { }
     public partial class Font : Object { }
 
     public partial class Material : Object
@@ -41,39 +38,25 @@ namespace UnityEngine
         internal static readonly List<WeakReference<Material>> LoadedRefs = new List<WeakReference<Material>>();
         internal static IEnumerable<Material> Loaded { get { foreach (var w in LoadedRefs) if (w.TryGetTarget(out Material m)) yield return m; } }
         readonly Dictionary<string, Color> m_colors = new Dictionary<string, Color>();
-        readonly Dictionary<string, float> m_floats = new Dictionary<string, float>();
-        readonly Dictionary<string, Texture> m_textures = new Dictionary<string, Texture>();
         public Shader shader;
-        public int renderQueue = 2000;
 
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : "Material"; LoadedRefs.Add(new WeakReference<Material>(this)); }
         public Material(Material source) : this(source.shader)
         {
             name = source.name;
-            renderQueue = source.renderQueue;
             foreach (var p in source.m_colors) m_colors[p.Key] = p.Value;
-            foreach (var p in source.m_floats) m_floats[p.Key] = p.Value;
-            foreach (var p in source.m_textures) m_textures[p.Key] = p.Value;
         }
 
         public bool HasProperty(string n) => shader != null && shader.FindPropertyIndex(n) >= 0;
         public void SetColor(string n, Color c) => m_colors[n] = c;
         public Color GetColor(string n) => m_colors.TryGetValue(n, out Color c) ? c : Color.white;
-        public void SetFloat(string n, float v) => m_floats[n] = v;
-        public float GetFloat(string n) => m_floats.TryGetValue(n, out float v) ? v : 0f;
-        public void SetTexture(string n, Texture t) => m_textures[n] = t;
-        public Texture GetTexture(string n) => m_textures.TryGetValue(n, out Texture t) ? t : null;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public void EnableKeyword(string k) { }
-        public void DisableKeyword(string k) { }
     }
 
     public partial class Mesh : Object
     {
         public Bounds bounds = new Bounds(Vector3.zero, Vector3.one);
         public int vertexCount = 24, subMeshCount = 1;
-        public bool isReadable = true;
     }
 
     public partial class MeshFilter : Component { public Mesh sharedMesh; public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } }
@@ -108,20 +91,15 @@ namespace UnityEngine
 
     public partial class MeshRenderer : Renderer { }
     public partial class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh; }
-    public partial class ParticleSystemRenderer : Renderer { }
 
     public partial class Camera : Behaviour
     {
         static readonly List<Camera> s_cameras = new List<Camera>();
         public float fieldOfView = 65f, nearClipPlane = 0.3f, farClipPlane = 1000f, aspect = 16f / 9f;
         public float[] layerCullDistances = new float[32];
-        public int cullingMask = ~0;
         public Camera() { s_cameras.Add(this); }
         /// <summary>The first live, enabled camera tagged MainCamera.</summary>
         public static Camera main { get { s_cameras.RemoveAll(c => c == null); return s_cameras.FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera")); } }
-        public Ray ScreenPointToRay(Vector3 p) => new Ray(transform.position, transform.forward);
-        public Ray ViewportPointToRay(Vector3 p) => new Ray(transform.position, transform.forward);
-        public Vector3 WorldToScreenPoint(Vector3 p) => transform.InverseTransformPoint(p);
     }
 
     public partial struct LOD
@@ -140,9 +118,6 @@ namespace UnityEngine
         public LOD[] m_lods = new LOD[0];
         public int lodCount => m_lods.Length;
         public LOD[] GetLODs() => (LOD[])m_lods.Clone();
-        public void SetLODs(LOD[] lods) => m_lods = (LOD[])(lods ?? new LOD[0]).Clone();
-        public void RecalculateBounds() { }
-        public void ForceLOD(int index) { }
     }
 
     public partial class ParticleSystem : Component
@@ -152,7 +127,6 @@ namespace UnityEngine
         [NonSerialized] internal float m_speed = 1f;
         public MainModule main => new MainModule { m_system = this };
         public bool isPlaying => m_playing;
-        public bool isStopped => !m_playing;
         public bool IsAlive(bool withChildren = true) => m_playing;
         public void Play() => m_playing = true;
         public void Play(bool withChildren) => m_playing = true;
@@ -160,23 +134,15 @@ namespace UnityEngine
         public void Stop(bool withChildren) => m_playing = false;
         public void Stop(bool withChildren, ParticleSystemStopBehavior behavior) => m_playing = false;
         public void Clear() { }
-        public void Emit(int count) { }
     }
 
-    public partial class AudioClip : Object { public float length = 1f; }
     public partial class AudioSource : Behaviour
     {
-        public AudioClip clip;
-        public float volume = 1f, pitch = 1f, time;
         public bool loop, playOnAwake = true;
         [NonSerialized] bool m_playing;
         public bool isPlaying => m_playing;
         public void Play() => m_playing = true;
         public void Stop() => m_playing = false;
-        public void Pause() => m_playing = false;
-        public void PlayOneShot(AudioClip c, float volumeScale = 1f) { }
     }
 
-    public partial class Light : Behaviour { public float intensity = 1f, range = 10f; public Color color = Color.white; }
-    public partial class Animator : Behaviour { public void SetBool(string n, bool v) { } public void SetTrigger(string n) { } public void SetFloat(string n, float v) { } public float speed = 1f; }
 }

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-    public delegate void UnityAction<T>(T arg);
 
     public partial class UnityEvent
     {
@@ -16,24 +15,11 @@ namespace UnityEngine.Events
         public void RemoveAllListeners() => m_listeners.Clear();
         public void Invoke() { foreach (UnityAction a in m_listeners.ToArray()) a(); }
     }
-
-    public partial class UnityEvent<T>
-    {
-        readonly List<UnityAction<T>> m_listeners = new List<UnityAction<T>>();
-        public void AddListener(UnityAction<T> a) => m_listeners.Add(a);
-        public void RemoveListener(UnityAction<T> a) => m_listeners.Remove(a);
-        public void RemoveAllListeners() => m_listeners.Clear();
-        public void Invoke(T arg) { foreach (UnityAction<T> a in m_listeners.ToArray()) a(arg); }
-    }
 }
 
 namespace UnityEngine
 {
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public partial class Canvas : Behaviour { public RenderMode renderMode; public int sortingOrder; }
-    public partial class CanvasGroup : Component { public float alpha = 1f; public bool interactable = true, blocksRaycasts = true; }
 }
 
 namespace UnityEngine.UI
@@ -46,12 +32,9 @@ namespace UnityEngine.UI
         public string text = "";
         public Font font;
         public int fontSize = 14;
-        public FontStyle fontStyle;
         public TextAnchor alignment;
-        public bool resizeTextForBestFit, supportRichText = true;
     }
 
-    public partial class Image : MaskableGraphic { public Sprite sprite; public bool preserveAspect; }
 
     public partial struct Navigation
     {
@@ -66,7 +49,6 @@ namespace UnityEngine.UI
         internal static Selectable s_selected;
         public bool interactable = true;
         public Navigation navigation = Navigation.defaultNavigation;
-        public Graphic targetGraphic;
         public virtual void Select() => s_selected = this;
         public static Selectable Current => s_selected;
     }
@@ -80,8 +62,4 @@ namespace UnityEngine.UI
     }
 
     public partial class Outline : Behaviour { public Color effectColor = Color.black; public Vector2 effectDistance = new Vector2(1f, -1f); }
-    public partial class Shadow : Behaviour { public Color effectColor = Color.black; }
-    public partial class CanvasScaler : Behaviour { }
-    public partial class GraphicRaycaster : Behaviour { }
-    public partial class LayoutElement : Behaviour { public float minWidth, minHeight, preferredWidth, preferredHeight; }
 }

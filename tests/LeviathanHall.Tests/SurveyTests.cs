@@ -41,16 +41,24 @@ namespace LeviathanHall.Tests
         public void SurveyOnTheWaterGivesTheDepthAndCountsRecordsTooFarOut()
         {
             World.Fresh();
+            // A hall that arrived in an earlier test keeps the presence sweep reseating for a while.
+            while (HallPresence.Watching) World.Run("wait 10");
             World.Run("lh_summon willing", "give Hammer", "give Stone 10", "give Wood 10", "goto 0 185",
                       "place LH_sea_foundation 0 31 181", "place LH_sea_foundation 0 31 185");
             ZDO[] members = ZDOMan.instance.m_objectsByID.Values.Where(z => z.GetString("LH_host", "") != "").ToArray();
             Assert.Equal(2, members.Length);
-            members[0].Set("LH_lpos", new Vector3(100f, 0f, 0f));   // a recorded home beyond the hall's reach
-            members[1].Set("LH_lpos", new Vector3(0f, 0f, -30f));   // thirty metres south
-            string output = Survey();
-            Assert.Matches(@"Water here: [\d.]+m deep\.", output);
-            Assert.Contains("(N 20, E 20, S 30, W 20)", output);
-            Assert.Contains("  1 record(s) too far out to believe were left out.", output);
+            // The integrity check would put the moved homes back while the survey runs.
+            Plugin.Verify.Value = false;
+            try
+            {
+                members[0].Set("LH_lpos", new Vector3(100f, 0f, 0f));   // a recorded home beyond the hall's reach
+                members[1].Set("LH_lpos", new Vector3(0f, 0f, -30f));   // thirty metres south
+                string output = Survey();
+                Assert.Matches(@"Water here: [\d.]+m deep\.", output);
+                Assert.Contains("(N 20, E 20, S 30, W 20)", output);
+                Assert.Contains("  1 record(s) too far out to believe were left out.", output);
+            }
+            finally { Plugin.Verify.Value = true; }
         }
     }
 }
