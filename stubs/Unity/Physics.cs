@@ -69,7 +69,6 @@ namespace UnityEngine
         protected override Bounds LocalBox => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.one);
     }
 
-
     public partial struct RaycastHit
     {
         public Vector3 point, normal;
@@ -110,7 +109,6 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 p, float r, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Candidates(mask, q).Where(c => c.bounds.SqrDistance(p) <= r * r).ToArray();
 
-
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity);
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
@@ -119,8 +117,6 @@ namespace UnityEngine
                 box.Encapsulate(center + orientation * new Vector3((i & 1) == 0 ? -halfExtents.x : halfExtents.x, (i & 2) == 0 ? -halfExtents.y : halfExtents.y, (i & 4) == 0 ? -halfExtents.z : halfExtents.z));
             return Candidates(mask, q).Where(c => c.bounds.Intersects(box)).ToArray();
         }
-
-
 
         /// <summary>Where a ray enters the collider's box; a ray starting inside hits at its origin.</summary>
         internal static bool Hit(Collider c, Vector3 o, Vector3 d, float max, out RaycastHit hit)
@@ -165,7 +161,6 @@ namespace UnityEngine
         }
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers) => Raycast(origin, direction, out _, maxDistance, mask);
         public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers) => Raycast(ray.origin, ray.direction, out hit, maxDistance, mask);
-
     }
 
     public partial struct LayerMask

@@ -144,5 +144,4 @@ namespace UnityEngine
         public void Play() => m_playing = true;
         public void Stop() => m_playing = false;
     }
-
 }

@@ -35,7 +35,6 @@ namespace UnityEngine.UI
         public TextAnchor alignment;
     }
 
-
     public partial struct Navigation
     {
         public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
