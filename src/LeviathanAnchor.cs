@@ -5,6 +5,7 @@
  * through while ForceLeave sets Dismissing. Otherwise the dev switch or Discovery.ResolveWilling
  * can hold it back, for anchored and unanchored whales alike.
  */
+using System.Collections.Generic;
 using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
@@ -136,7 +137,7 @@ namespace LeviathanHall
     [HarmonyPatch(typeof(Leviathan), "FixedUpdate")]
     internal static class LeviathanStillPatch
     {
-        private static float _nextGrowth;
+        private static readonly Dictionary<Leviathan, float> _nextGrowth = new Dictionary<Leviathan, float>();
 
         private static bool Prefix(Leviathan __instance)
         {
@@ -144,11 +145,10 @@ namespace LeviathanHall
             // anchored ones.
             if (!LeviathanAnchor.IsAnchored(__instance)) return true;
             LeviathanAnchor.Settle(__instance);
-            // _nextGrowth is static, so a single timer paces Growth.Prepare across all anchored
-            // whales.
-            if (Time.time >= _nextGrowth)
+            // Each anchored whale keeps its own timer pacing Growth.Prepare.
+            if (!_nextGrowth.TryGetValue(__instance, out float next) || Time.time >= next)
             {
-                _nextGrowth = Time.time + 1f;
+                _nextGrowth[__instance] = Time.time + 1f;
                 Growth.Prepare(__instance);
             }
             return false;

@@ -635,8 +635,8 @@ namespace LeviathanHall
                 // to that leviathan if it is not bound to it already.
                 Leviathan under = BindingHorn.SettledLeviathanUnderfoot(player);
                 // Standing on a settled leviathan always ends in binding, or in nothing if the
-                // horn is already bound to it. It never raises a hall from here.
-                if (under != null)
+                // horn is already bound to it. A leviathan whose hall is stowed is not underfoot.
+                if (under != null && !Hall.IsStowed(under.m_nview.GetZDO()))
                 {
                     if (!BindingHorn.IsBoundTo(item, under)) BindingHorn.BindTo(player, item, under);
                     return;

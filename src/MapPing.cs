@@ -1,7 +1,7 @@
 /*
  * Keeps at most one minimap pin on this client, marking the latest call. Show removes the earlier
  * pin before adding a new one. When the configured lifetime is positive, it also schedules Clear
- * to remove whatever pin is current once that time runs out.
+ * to remove that pin once that time runs out, unless a newer pin has replaced it.
  */
 using System;
 using UnityEngine;
@@ -48,7 +48,8 @@ namespace LeviathanHall
             // Defaults to 45 seconds with no config entry; zero or less keeps the pin until the
             // next call replaces it.
             float lifetime = Plugin.PingSeconds != null ? Plugin.PingSeconds.Value : 45f;
-            if (lifetime > 0f) Scheduler.After(lifetime, Clear);
+            Minimap.PinData pin = _pin;
+            if (lifetime > 0f) Scheduler.After(lifetime, () => { if (_pin == pin) Clear(); });
         }
 
         internal static void Clear()

@@ -142,6 +142,21 @@ namespace LeviathanHall.Tests
         }
 
         [Fact]
+        public void ANewerArrivalPinOutlivesTheOlderPinsTimerAndIsClearedByItsOwn()
+        {
+            BoundHall();
+            With(Plugin.PingSeconds, 8f, () =>
+            {
+                World.Run("goto 0 120", "key H", "click Send it beneath the waves", "wait 4", "key H", "click Raise it where it lies");
+                World.Run("key H", "click Send it beneath the waves", "wait 4", "key H", "click Raise it where it lies", "wait 3");
+                Assert.Single(Minimap.instance.m_pins); // the first arrival's 8 s are up; the second's are not
+                World.Run("wait 5");
+                Assert.Empty(Minimap.instance.m_pins);
+                return 0;
+            });
+        }
+
+        [Fact]
         public void SendItBeneathTheWavesStowsTheHallButNotWithThePlayerOnDeck()
         {
             string id = BoundHall();
@@ -208,6 +223,11 @@ namespace LeviathanHall.Tests
 
                 Assert.Contains("[HUD] It will not go under while you are standing on it.", World.Run("wait 11", "goto 0 185", "unequip LH_binding_horn", "wait 1"));
                 Assert.True(Horn().m_equipped);
+
+                World.Run("goto 0 120", "unequip LH_binding_horn", "wait 4");
+                Assert.True(Hall.IsStowed(Host(id)));
+                World.Run("goto 0 176", "equip LH_binding_horn", "wait 1");
+                Assert.False(Hall.IsStowed(Host(id)), "equipped right over the stowed hall, it rises");
                 return 0;
             });
         }

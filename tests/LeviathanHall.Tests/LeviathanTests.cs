@@ -149,13 +149,18 @@ namespace LeviathanHall.Tests
             Assert.Equal(new[] { "Bush_a", "Pine_Small", "Pine_Small (1)", "tree_stub" }, Growth.Trees(lev).Select(t => t.name));
             Assert.All(Growth.Trees(lev), t => Assert.NotNull(t.GetComponent<ClearableTree>()));
 
-            GameObject pine = Growth.Trees(lev)[1];
-            Vector3 p = pine.transform.position;
-            string hover = World.Run(At(p.x - 2f, p.z, 90f), Aim(p + Vector3.up * 1.5f), "hover");
-            Assert.Contains("Growth on the leviathan's back", hover);
-            World.Run(Enumerable.Repeat("hit", 8).ToArray()); // 80 health; bare fists strike for 10
-            Assert.Equal("1", Zdo(lev).GetString(Growth.ClearedKey));
-            Assert.False(pine.activeSelf);
+            World.Run("goto 120 0 90", "lh_summon willing");
+            Leviathan second = UnityEngine.Object.FindObjectsByType<Leviathan>(FindObjectsSortMode.None).Single(l => l != lev);
+            foreach (Leviathan each in new[] { lev, second }) // each settled leviathan's growth, not only the first's
+            {
+                GameObject pine = Growth.Trees(each)[1];
+                Vector3 p = pine.transform.position;
+                string hover = World.Run(At(p.x - 2f, p.z, 90f), Aim(p + Vector3.up * 1.5f), "hover");
+                Assert.Contains("Growth on the leviathan's back", hover);
+                World.Run(Enumerable.Repeat("hit", 8).ToArray()); // 80 health; bare fists strike for 10
+                Assert.Equal("1", Zdo(each).GetString(Growth.ClearedKey));
+                Assert.False(pine.activeSelf);
+            }
         }
 
         [Fact]
