@@ -238,12 +238,6 @@ public partial class ObjectDB : MonoBehaviour
         foreach (GameObject go in m_items) if (go != null && go.name == name) return go;
         return null;
     }
-
-    public GameObject GetItemPrefab(int hash)
-    {
-        foreach (GameObject go in m_items) if (go != null && go.name.GetStableHashCode() == hash) return go;
-        return null;
-    }
 }
 
 // The build pieces a tool offers, e.g. the hammer's "_HammerPieceTable".

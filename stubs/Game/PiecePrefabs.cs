@@ -1,4 +1,4 @@
-// Stand-in for the game's piece, station, crop, creature, tree, terrain-op and effect prefabs, in their plainest form.
+// Stand-in for the game's piece, station, crop, creature, terrain-op and effect prefabs, in their plainest form.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -118,13 +118,6 @@ public static partial class VanillaPrefabs
             t.m_settings.m_paintType = op.Item3;
             into.Add(go);
         }
-
-        GameObject tree = Held("Pine", "static_solid");
-        tree.AddComponent<ZNetView>();
-        Solid(tree, new Vector3(0.6f, 8f, 0.6f), new Vector3(0f, 4f, 0f), new Color(0.2f, 0.35f, 0.15f));
-        TreeBase tb = tree.AddComponent<TreeBase>();
-        tb.m_dropWhenDestroyed = Item("Wood");
-        into.Add(tree);
 
         into.Add(LeviathanPrefab(reaction, leave));
         FillPieceTables(into);

@@ -1,4 +1,4 @@
-// Stand-in for the game's crops and trees: Plant (health, room, growing into its ripe prefab) and TreeBase.
+// Stand-in for the game's crops: Plant (health, room, growing into its ripe prefab).
 using System;
 using UnityEngine;
 
@@ -118,40 +118,6 @@ public partial class Plant
     void Remove()
     {
         if (ZNetScene.instance != null && m_nview != null && m_nview.IsValid()) ZNetScene.instance.Destroy(gameObject);
-        else UnityEngine.Object.Destroy(gameObject);
-    }
-}
-
-// A tree: hits wear it down; felled, it drops its wood and goes.
-public partial class TreeBase : MonoBehaviour, IDestructible
-{
-    public float m_health = 60f;
-    public ItemDrop m_dropWhenDestroyed;
-    public int m_dropAmount = 5;
-    [NonSerialized] ZNetView m_nview;
-
-    void Awake() { m_nview = GetComponent<ZNetView>(); }
-
-    public DestructibleType GetDestructibleType() => DestructibleType.Tree;
-
-    public void Damage(HitData hit)
-    {
-        if (hit == null || m_nview == null || !m_nview.IsValid()) return;
-        ZDO zdo = m_nview.GetZDO();
-        float health = zdo.GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
-        zdo.Set(ZDOVars.s_health, health);
-        if (health > 0f) return;
-        if (m_dropWhenDestroyed != null && m_dropAmount > 0)
-        {
-            GameObject go = UnityEngine.Object.Instantiate(m_dropWhenDestroyed.gameObject, transform.position + Vector3.up, Quaternion.identity);
-            ItemDrop drop = go.GetComponent<ItemDrop>();
-            if (drop != null)
-            {
-                drop.m_itemData.m_stack = m_dropAmount;
-                ItemDrop.OnCreateNew(drop, true);
-            }
-        }
-        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else UnityEngine.Object.Destroy(gameObject);
     }
 }

@@ -1,8 +1,7 @@
 // Stand-in for the game's characters and what they act on: the player (standing, aim, hover, building, removing,
-// hitting, equipment, saved loadout), humanoids, hits, hover and damage interfaces, tamed creatures, carts and ships.
+// hitting, equipment), humanoids, hits, hover and damage interfaces, tamed creatures, carts and ships.
 using System;
 using System.Collections.Generic;
-using System.Text;
 using UnityEngine;
 
 public partial interface Hoverable
@@ -125,8 +124,8 @@ public partial class Player : Humanoid
     public string GetPlayerName() => m_playerName;
     public void SetLocalPlayer() => m_localPlayer = this;
 
-    /// <summary>Makes the local player from the scene's "Player" prefab, loads the saved loadout (may be null) and stands it on the top surface at (x, z).</summary>
-    public static Player SpawnLocal(Vector3 position, float heading = 0f, string playerName = "Player", string profile = null)
+    /// <summary>Makes the local player from the scene's "Player" prefab, loads it and stands it on the top surface at (x, z).</summary>
+    public static Player SpawnLocal(Vector3 position, float heading = 0f, string playerName = "Player")
     {
         GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("Player") : null;
         if (prefab == null) throw new InvalidOperationException("No Player prefab in the scene.");
@@ -134,7 +133,7 @@ public partial class Player : Humanoid
         Player player = UnityEngine.Object.Instantiate(prefab, position, rot).GetComponent<Player>();
         player.m_playerName = playerName;
         player.SetLocalPlayer();
-        player.Load(profile);
+        player.Load();
         player.TeleportTo(new Vector3(position.x, 1000f, position.z), rot, false);
         player.OnSpawned();
         return player;
@@ -146,53 +145,13 @@ public partial class Player : Humanoid
         UpdateHover();
     }
 
-    // ------------------------------------------------------------------ saved loadout
-    /// <summary>The loadout as text: id, name, and one line per stack (prefab, count, worn, custom data).</summary>
-    public string Save()
-    {
-        var b = new StringBuilder();
-        b.Append("id ").Append(m_playerID).Append('\n').Append("name ").Append(Uri.EscapeDataString(m_playerName)).Append('\n');
-        foreach (ItemDrop.ItemData it in m_inventory.GetAllItems())
-        {
-            if (it.m_dropPrefab == null) continue;
-            b.Append("item ").Append(Uri.EscapeDataString(it.m_dropPrefab.name)).Append(' ').Append(it.m_stack).Append(' ').Append(it.m_equipped ? 1 : 0);
-            foreach (var kv in it.m_customData) b.Append(' ').Append(Uri.EscapeDataString(kv.Key)).Append('=').Append(Uri.EscapeDataString(kv.Value ?? ""));
-            b.Append('\n');
-        }
-        return b.ToString();
-    }
-
-    public void Load(string data)
+    // ------------------------------------------------------------------ loading
+    // The load the game runs on spawn; no loadout is saved here, so the pack starts empty.
+    public void Load()
     {
         foreach (ItemDrop.ItemData it in GetEquippedItems()) UnequipItem(it, false);
         m_inventory.GetAllItems().Clear();
-        if (!string.IsNullOrEmpty(data))
-            foreach (string line in data.Split('\n'))
-            {
-                string[] w = line.Trim().Split(' ');
-                if (w.Length >= 2 && w[0] == "id" && long.TryParse(w[1], out long id)) m_playerID = id;
-                else if (w.Length >= 2 && w[0] == "name") m_playerName = Uri.UnescapeDataString(w[1]);
-                else if (w.Length >= 4 && w[0] == "item") LoadItem(w);
-            }
         EquipInventoryItems();
-    }
-
-    void LoadItem(string[] w)
-    {
-        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Uri.UnescapeDataString(w[1])) : null;
-        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        if (drop == null || !int.TryParse(w[2], out int stack)) return;
-        ItemDrop.ItemData item = drop.m_itemData.Clone();
-        item.m_dropPrefab = prefab;
-        item.m_stack = stack;
-        item.m_customData.Clear();
-        for (int i = 4; i < w.Length; i++)
-        {
-            int eq = w[i].IndexOf('=');
-            if (eq > 0) item.m_customData[Uri.UnescapeDataString(w[i].Substring(0, eq))] = Uri.UnescapeDataString(w[i].Substring(eq + 1));
-        }
-        m_inventory.GetAllItems().Add(item);
-        item.m_equipped = w[3] == "1";
     }
 
     // Items saved as worn are put back on.

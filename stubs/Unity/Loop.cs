@@ -109,11 +109,6 @@ namespace UnityEngine
             return c;
         }
 
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine c in s_routines) if (c.m_owner == owner && (routine == null || c.m_stack.Contains(routine))) c.m_done = true;
-        }
-
         static void RunCoroutines()
         {
             foreach (Coroutine c in s_routines.ToList()) if (!c.m_done) Advance(c);
@@ -134,9 +129,8 @@ namespace UnityEngine
                 if (!more) { c.m_stack.Pop(); if (c.m_stack.Count == 0) c.m_done = true; continue; }
                 object y = top.Current;
                 if (y is IEnumerator nested) { c.m_stack.Push(nested); continue; }
-                if (y is WaitForSeconds w) w.m_until = Time.time + w.m_seconds;
                 if (y is WaitForSecondsRealtime wr) wr.m_until = Time.time + wr.m_seconds;
-                c.m_wait = y is WaitForSeconds || y is WaitForSecondsRealtime || y is Coroutine || y is CustomYieldInstruction ? y : new NextFrame { m_frame = Time.frameCount };
+                c.m_wait = y is WaitForSecondsRealtime || y is Coroutine ? y : new NextFrame { m_frame = Time.frameCount };
                 return;
             }
         }
@@ -148,10 +142,8 @@ namespace UnityEngine
             switch (wait)
             {
                 case NextFrame n: return Time.frameCount > n.m_frame;
-                case WaitForSeconds w: return Time.time + 1e-4f >= w.m_until;
                 case WaitForSecondsRealtime r: return Time.time + 1e-4f >= r.m_until;
                 case Coroutine other: return other.m_done;
-                case CustomYieldInstruction cy: return !cy.keepWaiting;
                 default: return true;
             }
         }
@@ -159,7 +151,6 @@ namespace UnityEngine
         // ------------------------------------------------------------------ invokes
         internal static void Invoke(MonoBehaviour owner, string method, float time, float repeat) =>
             s_invokes.Add(new Invocation { Owner = owner, Method = method, At = Time.time + time, Repeat = repeat });
-        internal static void CancelInvoke(MonoBehaviour owner, string method) => s_invokes.RemoveAll(i => i.Owner == owner && (method == null || i.Method == method));
         internal static bool IsInvoking(MonoBehaviour owner, string method) => s_invokes.Any(i => i.Owner == owner && i.Method == method);
 
         static void RunInvokes()
@@ -182,17 +173,12 @@ namespace UnityEngine
         internal object m_wait;
         internal bool m_done;
     }
-    public sealed partial class WaitForSeconds : YieldInstruction { internal float m_seconds, m_until; public WaitForSeconds(float seconds) { m_seconds = seconds; } }
     public partial class WaitForSecondsRealtime { internal float m_seconds, m_until; public WaitForSecondsRealtime(float time) { m_seconds = time; } }
-    public abstract partial class CustomYieldInstruction { public abstract bool keepWaiting { get; } }
-    public sealed partial class WaitUntil : CustomYieldInstruction { readonly Func<bool> m_p; public WaitUntil(Func<bool> p) { m_p = p; } public override bool keepWaiting => !m_p(); }
-    public sealed partial class WaitWhile : CustomYieldInstruction { readonly Func<bool> m_p; public WaitWhile(Func<bool> p) { m_p = p; } public override bool keepWaiting => m_p(); }
 
     public static partial class Time
     {
         public static float time { get; private set; }
         public static float deltaTime => Frames.Step_;
-        public static float fixedDeltaTime { get; set; } = Frames.Step_;
         public static int frameCount { get; private set; }
         internal static void Advance(float dt) { time += dt; frameCount++; }
     }
@@ -225,8 +211,6 @@ namespace UnityEngine
 
     public static partial class Debug
     {
-        public static void Log(object m) => System.Console.WriteLine("[Unity] " + m);
-        public static void LogWarning(object m) => System.Console.WriteLine("[Unity warning] " + m);
         public static void LogError(object m) => System.Console.WriteLine("[Unity error] " + m);
         public static void LogException(Exception e) => System.Console.WriteLine("[Unity error] " + e);
     }
@@ -247,8 +231,6 @@ namespace UnityEngine
             }
             return list.ToArray();
         }
-        public static T Load<T>(string path) where T : Object => null;
-        public static Object Load(string path) => null;
     }
 
     public static partial class QualitySettings

@@ -28,7 +28,6 @@ namespace UnityEngine
         static bool Dead(Object o) => o is null || o.m_destroyed;
         public static bool operator ==(Object a, Object b) { bool an = Dead(a), bn = Dead(b); return an || bn ? an && bn : ReferenceEquals(a, b); }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !Dead(o);
 
         public static void Destroy(Object o) => Destroy(o, 0f);
         public static void Destroy(Object o, float t) { if (!Dead(o)) Frames.ScheduleDestroy(o, t); }
@@ -36,12 +35,8 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object o) { GameObject g = o as GameObject ?? (o as Component)?.gameObject; if (g != null) g.transform.root.gameObject.m_keep = true; }
         internal virtual void DestroyNow() { m_destroyed = true; }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, position, rotation);
 
         static Object Clone(Object original, Transform parent, Vector3? pos, Quaternion? rot)
         {
@@ -62,9 +57,6 @@ namespace UnityEngine
             return original is Component ? map[original] : copy;
         }
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
         public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, mode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode mode) where T : Object
         {
@@ -92,7 +84,6 @@ namespace UnityEngine
         public string tag = "Untagged";
         public bool isStatic;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, new Type[0]) { }
         public GameObject(string name, params Type[] components)
         {
@@ -110,12 +101,9 @@ namespace UnityEngine
             foreach (GameObject x in g.Tree()) if (!x.m_registered) { x.m_registered = true; All.Add(x); }
         }
 
-        public GameObject gameObject => this;
         public Transform transform => m_transform;
         public bool activeSelf => m_active;
         public bool activeInHierarchy { get { for (Transform t = m_transform; t != null; t = t.m_parent) if (!t.m_gameObject.m_active) return false; return !m_destroyed; } }
-        public bool CompareTag(string t) => tag == t;
-        public GameObject Find(string n) => null;
 
         public void SetActive(bool value)
         {
@@ -175,10 +163,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type t) => m_components.FirstOrDefault(c => !c.m_destroyed && t.IsInstanceOfType(c));
-        public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null && !(c is Object o && o == null); }
         public T[] GetComponents<T>() => m_components.Where(c => !c.m_destroyed && c is T).Cast<T>().ToArray();
-        public Component[] GetComponents(Type t) => m_components.Where(c => !c.m_destroyed && t.IsInstanceOfType(c)).ToArray();
-        public void GetComponents<T>(List<T> into) { into.Clear(); into.AddRange(GetComponents<T>()); }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public Component GetComponentInChildren(Type t, bool includeInactive = false) =>
@@ -186,7 +171,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) =>
             Tree().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.GetComponents<T>()).ToArray();
-        public void GetComponentsInChildren<T>(List<T> into) { into.Clear(); into.AddRange(GetComponentsInChildren<T>()); }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
@@ -197,13 +181,6 @@ namespace UnityEngine
                 if (c != null) return c;
             }
             return default;
-        }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (Transform t = m_transform; t != null; t = t.m_parent)
-                if (includeInactive || t.m_gameObject.activeInHierarchy) list.AddRange(t.m_gameObject.GetComponents<T>());
-            return list.ToArray();
         }
 
         internal override void DestroyNow()
@@ -303,7 +280,6 @@ namespace UnityEngine
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject?.m_transform;
         public override string name { get => m_gameObject != null ? m_gameObject.name : base.name; set { if (m_gameObject != null) m_gameObject.name = value; } }
-        public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
         public bool CompareTag(string t) => m_gameObject.tag == t;
 
         internal void WakeComponent()
@@ -327,18 +303,11 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type t) => m_gameObject.GetComponent(t);
-        public bool TryGetComponent<T>(out T c) => m_gameObject.TryGetComponent(out c);
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> into) => m_gameObject.GetComponents(into);
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> into) => m_gameObject.GetComponentsInChildren(into);
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentsInParent<T>(includeInactive);
     }
 
     public partial class Behaviour : Component
@@ -360,14 +329,9 @@ namespace UnityEngine
     public partial class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) => Frames.Start(this, routine);
-        public void StopCoroutine(Coroutine c) { if (c != null) c.m_done = true; }
-        public void StopCoroutine(IEnumerator routine) => Frames.Stop(this, routine);
         public void Invoke(string method, float time) => Frames.Invoke(this, method, time, -1f);
         public void InvokeRepeating(string method, float time, float repeat) => Frames.Invoke(this, method, time, repeat);
-        public void CancelInvoke() => Frames.CancelInvoke(this, null);
-        public void CancelInvoke(string method) => Frames.CancelInvoke(this, method);
         public bool IsInvoking(string method) => Frames.IsInvoking(this, method);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public partial class Transform : Component, IEnumerable
@@ -393,7 +357,6 @@ namespace UnityEngine
         }
         public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.m_parent) if (t == p) return true; return false; }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == m_parent) return;
@@ -442,14 +405,10 @@ namespace UnityEngine
             Vector3 s = lossyScale, l = Quaternion.Inverse(rotation) * (p - position);
             return new Vector3(Div(l.x, s.x), Div(l.y, s.y), Div(l.z, s.z));
         }
-        public void Rotate(Vector3 euler) => m_localRotation = m_localRotation * Quaternion.Euler(euler);
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
-        public void LookAt(Transform target) => LookAt(target.position);
     }
 
     public partial class RectTransform : Transform
     {
-        public Vector2 anchorMin, anchorMax, pivot, anchoredPosition, sizeDelta;
+        public Vector2 anchorMin, anchorMax, anchoredPosition, sizeDelta;
     }
 }

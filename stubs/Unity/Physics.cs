@@ -6,15 +6,13 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force, Impulse, VelocityChange, Acceleration }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public partial class Collider : Component
     {
         [NonSerialized] internal bool m_enabled = true;
         public bool isTrigger;
         public bool enabled { get => m_enabled; set => m_enabled = value; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         protected virtual Bounds LocalBox => new Bounds(Vector3.zero, Vector3.one);
 
         /// <summary>The world-space box around the collider.</summary>
@@ -36,7 +34,6 @@ namespace UnityEngine
             return new Bounds(c, e * 2f);
         }
         public Vector3 ClosestPoint(Vector3 p) => bounds.ClosestPoint(p);
-        public bool Raycast(Ray ray, out RaycastHit hit, float max) => Physics.Hit(this, ray.origin, ray.direction, max, out hit);
     }
 
     public partial class BoxCollider : Collider
@@ -74,21 +71,12 @@ namespace UnityEngine
         public Vector3 point, normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-    }
-
-    public partial struct Ray
-    {
-        public Vector3 origin, direction;
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
     }
 
     public static partial class Physics
     {
         public const int AllLayers = ~0;
         public const int DefaultRaycastLayers = ~4;
-        public static Vector3 gravity = new Vector3(0, -9.81f, 0);
         public static bool queriesHitTriggers = true;
         public static void SyncTransforms() { }
 
@@ -109,7 +97,6 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 p, float r, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Candidates(mask, q).Where(c => c.bounds.SqrDistance(p) <= r * r).ToArray();
 
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity);
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             var box = new Bounds(center, Vector3.zero);
@@ -151,7 +138,6 @@ namespace UnityEngine
             foreach (Collider c in Candidates(mask, q)) if (Hit(c, origin, direction, maxDistance, out RaycastHit h) && !(h.distance == 0f && Within(c.bounds, origin))) hits.Add(h);
             return hits.OrderBy(h => h.distance).ToArray();
         }
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers) => RaycastAll(ray.origin, ray.direction, maxDistance, mask);
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
@@ -159,8 +145,6 @@ namespace UnityEngine
             hit = all.Length > 0 ? all[0] : default;
             return all.Length > 0;
         }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers) => Raycast(origin, direction, out _, maxDistance, mask);
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int mask = DefaultRaycastLayers) => Raycast(ray.origin, ray.direction, out hit, maxDistance, mask);
     }
 
     public partial struct LayerMask
@@ -173,9 +157,6 @@ namespace UnityEngine
             "hitbox", "skybox", "Default_small", "WaterVolume", "weapon", "blocker", "pathblocker", "viewblock",
             "character_net", "character_noenv", "vehicle", "", "smoke", "ui_nohit"
         };
-        public int value;
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         public static int NameToLayer(string name) => string.IsNullOrEmpty(name) ? -1 : Array.IndexOf(Names, name);
         public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
     }
@@ -183,15 +164,12 @@ namespace UnityEngine
     public partial class Rigidbody : Component
     {
         static readonly List<Rigidbody> s_bodies = new List<Rigidbody>();
-        public bool isKinematic, useGravity = true, detectCollisions = true;
-        public float mass = 1f, drag, angularDrag = 0.05f, maxAngularVelocity = 7f;
+        public bool isKinematic, useGravity = true;
+        public float mass = 1f;
         [NonSerialized] public Vector3 linearVelocity, angularVelocity;
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Rigidbody() { s_bodies.Add(this); }
         public void MovePosition(Vector3 p) => transform.position = p;
-        public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force) { if (!isKinematic) linearVelocity += mode == ForceMode.Force || mode == ForceMode.Acceleration ? f * Time.fixedDeltaTime / (mode == ForceMode.Force ? mass : 1f) : f / (mode == ForceMode.Impulse ? mass : 1f); }
 
         /// <summary>A physics step: each awake, non-kinematic body moves by its velocity.</summary>
         internal static void Simulate(float dt)

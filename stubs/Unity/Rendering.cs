@@ -7,13 +7,13 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { On }
 }
 
 namespace UnityEngine
 {
-    public enum LODFadeMode { None, CrossFade, SpeedTree }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum LODFadeMode { None }
+    public enum ParticleSystemStopBehavior { StopEmitting }
 
     public partial class Shader : Object
     {
@@ -56,14 +56,14 @@ namespace UnityEngine
     public partial class Mesh : Object
     {
         public Bounds bounds = new Bounds(Vector3.zero, Vector3.one);
-        public int vertexCount = 24, subMeshCount = 1;
+        public int vertexCount = 24;
     }
 
-    public partial class MeshFilter : Component { public Mesh sharedMesh; public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } }
+    public partial class MeshFilter : Component { public Mesh sharedMesh; }
 
     public partial class Renderer : Component
     {
-        public bool enabled = true, forceRenderingOff, receiveShadows = true;
+        public bool enabled = true, forceRenderingOff;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public Material[] m_materials = new Material[0];
         /// <summary>The renderer's box in its own space; its world bounds follow the transform.</summary>
@@ -82,7 +82,6 @@ namespace UnityEngine
             }
             set { m_materials = value ?? new Material[0]; m_ownMaterials = true; }
         }
-        public Material material { get => materials.FirstOrDefault(); set => materials = new[] { value }; }
         public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
         public bool isPartOfStaticBatch => false;
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
@@ -90,7 +89,7 @@ namespace UnityEngine
     }
 
     public partial class MeshRenderer : Renderer { }
-    public partial class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh; }
+    public partial class SkinnedMeshRenderer : Renderer { }
 
     public partial class Camera : Behaviour
     {
@@ -104,14 +103,13 @@ namespace UnityEngine
 
     public partial struct LOD
     {
-        public float screenRelativeTransitionHeight, fadeTransitionWidth;
+        public float screenRelativeTransitionHeight;
         public Renderer[] renderers;
-        public LOD(float height, Renderer[] renderers) { screenRelativeTransitionHeight = height; fadeTransitionWidth = 0f; this.renderers = renderers; }
     }
 
     public partial class LODGroup : Component
     {
-        public bool enabled = true, animateCrossFading;
+        public bool enabled = true;
         public LODFadeMode fadeMode = LODFadeMode.None;
         public float size = 1f;
         public Vector3 localReferencePoint = Vector3.zero;
@@ -126,22 +124,13 @@ namespace UnityEngine
         [NonSerialized] bool m_playing;
         [NonSerialized] internal float m_speed = 1f;
         public MainModule main => new MainModule { m_system = this };
-        public bool isPlaying => m_playing;
         public bool IsAlive(bool withChildren = true) => m_playing;
-        public void Play() => m_playing = true;
-        public void Play(bool withChildren) => m_playing = true;
-        public void Stop() => m_playing = false;
-        public void Stop(bool withChildren) => m_playing = false;
         public void Stop(bool withChildren, ParticleSystemStopBehavior behavior) => m_playing = false;
-        public void Clear() { }
     }
 
     public partial class AudioSource : Behaviour
     {
-        public bool loop, playOnAwake = true;
         [NonSerialized] bool m_playing;
         public bool isPlaying => m_playing;
-        public void Play() => m_playing = true;
-        public void Stop() => m_playing = false;
     }
 }

@@ -11,20 +11,13 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> m_listeners = new List<UnityAction>();
         public void AddListener(UnityAction a) => m_listeners.Add(a);
-        public void RemoveListener(UnityAction a) => m_listeners.Remove(a);
-        public void RemoveAllListeners() => m_listeners.Clear();
         public void Invoke() { foreach (UnityAction a in m_listeners.ToArray()) a(); }
     }
 }
 
-namespace UnityEngine
-{
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-}
-
 namespace UnityEngine.UI
 {
-    public partial class Graphic : Behaviour { public Color color = Color.white; public bool raycastTarget = true; }
+    public partial class Graphic : Behaviour { public Color color = Color.white; }
     public partial class MaskableGraphic : Graphic { }
 
     public partial class Text : MaskableGraphic
@@ -32,14 +25,13 @@ namespace UnityEngine.UI
         public string text = "";
         public Font font;
         public int fontSize = 14;
-        public TextAnchor alignment;
     }
 
     public partial struct Navigation
     {
-        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+        public enum Mode { Automatic = 3, Explicit = 4 }
         public Mode mode;
-        public Selectable selectOnUp, selectOnDown, selectOnLeft, selectOnRight;
+        public Selectable selectOnUp, selectOnDown;
         public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
 
@@ -49,7 +41,6 @@ namespace UnityEngine.UI
         public bool interactable = true;
         public Navigation navigation = Navigation.defaultNavigation;
         public virtual void Select() => s_selected = this;
-        public static Selectable Current => s_selected;
     }
 
     public partial class Button : Selectable
@@ -59,6 +50,4 @@ namespace UnityEngine.UI
         /// <summary>A click: runs the listeners when the button can be used.</summary>
         public void Press() { if (isActiveAndEnabled && interactable) onClick.Invoke(); }
     }
-
-    public partial class Outline : Behaviour { public Color effectColor = Color.black; public Vector2 effectDistance = new Vector2(1f, -1f); }
 }
