@@ -93,6 +93,9 @@ namespace StandIn
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
         static Vector3 At(string[] w, int i) => new Vector3(F(w[i]), F(w[i + 1]), F(w[i + 2]));
         static void Say(string s) => System.Console.WriteLine(s);
+        /// <summary>The carried items of that name, in the pack's order.</summary>
+        static IEnumerable<ItemDrop.ItemData> Carried(Player p, string name) =>
+            p.GetInventory().GetAllItems().Where(it => it.m_dropPrefab != null && Utils.GetPrefabName(it.m_dropPrefab) == name || it.m_shared.m_name == name);
 
         static bool Act(string[] w, Player p)
         {
@@ -108,10 +111,11 @@ namespace StandIn
                     return true;
                 case "give":
                     int n = w.Length > 2 ? int.Parse(w[2]) : 1;
+                    if (ObjectDB.instance.GetItemPrefab(w[1]) == null) { Say("No item named " + w[1] + "."); return true; }
                     Say(p.GetInventory().AddItem(w[1], n) ? "Given " + w[1] + " x" + n + "." : "Your pack is full.");
                     return true;
-                case "equip": Say(p.EquipItem(p.GetInventory().GetItem(w[1])) ? "Equipped " + w[1] + "." : "Cannot equip " + w[1] + "."); return true;
-                case "unequip": p.UnequipItem(p.GetInventory().GetItem(w[1])); Say("Unequipped " + w[1] + "."); return true;
+                case "equip": Say(p.EquipItem(Carried(p, w[1]).ElementAtOrDefault(w.Length > 2 ? int.Parse(w[2]) - 1 : 0)) ? "Equipped " + w[1] + "." : "Cannot equip " + w[1] + "."); return true;
+                case "unequip": p.UnequipItem(Carried(p, w[1]).FirstOrDefault(it => it.m_equipped)); Say("Unequipped " + w[1] + "."); return true;
                 case "place": Say(p.PlacePiece(w[1], At(w, 2)) ? "Placed " + w[1] + "." : "Not placed."); return true;
                 case "aim": p.LookAt(At(w, 1)); return true;
                 case "hit": Say(p.Hit() ? "Hit." : "Nothing to hit."); return true;
