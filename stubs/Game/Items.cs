@@ -104,7 +104,7 @@ public partial class Inventory
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int SlotCount() => m_width * m_height;
 
-    static bool Named(ItemDrop.ItemData item, string name) =>
+    public static bool Named(ItemDrop.ItemData item, string name) =>
         item != null && (item.m_dropPrefab != null && Utils.GetPrefabName(item.m_dropPrefab) == name || item.m_shared.m_name == name);
 
     static bool SameKind(ItemDrop.ItemData a, ItemDrop.ItemData b) =>

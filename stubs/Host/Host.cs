@@ -95,7 +95,7 @@ namespace StandIn
         static void Say(string s) => System.Console.WriteLine(s);
         /// <summary>The carried items of that name, in the pack's order.</summary>
         static IEnumerable<ItemDrop.ItemData> Carried(Player p, string name) =>
-            p.GetInventory().GetAllItems().Where(it => it.m_dropPrefab != null && Utils.GetPrefabName(it.m_dropPrefab) == name || it.m_shared.m_name == name);
+            p.GetInventory().GetAllItems().Where(it => Inventory.Named(it, name));
 
         static bool Act(string[] w, Player p)
         {
