@@ -273,8 +273,8 @@ namespace LeviathanHall
             foreach (ZDO member in members)
             {
                 Vector3 off = member.GetPosition() - origin;
-                // Without ZNetScene, the prefab hash is printed in place of a name.
-                string prefab = ZNetScene.instance != null ? Utils.GetPrefabName(ZNetScene.instance.GetPrefab(member.GetPrefab())) : member.GetPrefab().ToString();
+                // Without ZNetScene or a known prefab, the prefab hash is printed in place of a name.
+                string prefab = ZNetScene.instance != null && ZNetScene.instance.GetPrefab(member.GetPrefab()) != null ? Utils.GetPrefabName(ZNetScene.instance.GetPrefab(member.GetPrefab())) : member.GetPrefab().ToString();
                 // Only pieces carry an expected point — plants and loot stay put.
                 GameObject g = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(member.GetPrefab()) : null;
                 // A member counts as a piece only if its prefab root has a WearNTear.

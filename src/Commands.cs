@@ -408,7 +408,7 @@ namespace LeviathanHall
             {
                 var p = m.GetPosition();
                 var from = p - origin;
-                var name = ZNetScene.instance != null
+                var name = ZNetScene.instance != null && ZNetScene.instance.GetPrefab(m.GetPrefab()) != null
                     ? Utils.GetPrefabName(ZNetScene.instance.GetPrefab(m.GetPrefab()))
                     : m.GetPrefab().ToString();
 

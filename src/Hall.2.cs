@@ -426,8 +426,7 @@ internal static class Hall
         var newSector = ZoneSystem.GetSectorIndex(pos);
 
         man.RemoveFromSector(zdo, wasFiledUnder);
-        if (!newSector.Equals(wasFiledUnder))
-            man.RemoveFromSector(zdo, newSector);
+        man.AddToSector(zdo, newSector);
 
         // The portal table too — `RemoveFromSector` never touches it, so a
         // relocated portal would otherwise still be listed under its old sector.

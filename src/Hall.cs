@@ -1026,11 +1026,10 @@ namespace LeviathanHall
             if (man == null) return;
 
             // The new sector is worked out from the target position. wasFiledUnder is the sector
-            // read before the move.
+            // read before the move; the portal leaves that bucket and is filed under the new one.
             ZoneSystem.SectorIndex now = ZoneSystem.GetSectorIndex(pos);
             man.RemoveFromSector(zdo, wasFiledUnder);
-            if (!now.Equals(wasFiledUnder))
-                man.RemoveFromSector(zdo, now);
+            man.AddToSector(zdo, now);
 
             // m_portalObjects is the per-sector portal index; the portal is filed under its new sector.
             var files = man.m_portalObjects;

@@ -124,9 +124,10 @@ namespace LeviathanHall
             // Expand grows the total size, so Slop * 2 widens each side by Slop: 0.35 m beyond
             // every face.
             b.Expand(Slop * 2f);
-            // OverlapBox takes half-extents. All layers are tested, and triggers are ignored so
-            // trigger volumes never count as touching.
-            foreach (var col in Physics.OverlapBox(b.center, b.extents, go.transform.rotation,
+            // OverlapBox takes half-extents. The bounds are already world-aligned, so the box is not
+            // turned again. All layers are tested, and triggers are ignored so trigger volumes
+            // never count as touching.
+            foreach (var col in Physics.OverlapBox(b.center, b.extents, Quaternion.identity,
                          ~0, QueryTriggerInteraction.Ignore))
             {
                 if (col == null) continue;
@@ -158,7 +159,7 @@ namespace LeviathanHall
         {
             var b = BoundsOf(go);
             b.Expand(Slop * 2f);
-            foreach (var col in Physics.OverlapBox(b.center, b.extents, go.transform.rotation,
+            foreach (var col in Physics.OverlapBox(b.center, b.extents, Quaternion.identity,
                          ~0, QueryTriggerInteraction.Ignore))
             {
                 if (col == null) continue;

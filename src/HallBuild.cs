@@ -99,7 +99,7 @@ namespace LeviathanHall
                 return false;
             }
 
-            Tag(znv, hall);
+            if (!Tag(znv, hall)) return false;
 
             Plugin.Debug("Piece '" + Utils.GetPrefabName(piece.gameObject)
                 + "' joined hall " + hall + ".");

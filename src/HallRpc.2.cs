@@ -75,7 +75,7 @@ namespace LeviathanHall
                 return;
             }
 
-            Depart(hallId, pos);
+            Depart(hallId, pos, sender);
         }
 
         private static void OnArrived(long sender, string hallId)
@@ -119,6 +119,9 @@ namespace LeviathanHall
             return ZRoutedRpc.instance != null && sender == ZRoutedRpc.instance.GetServerPeerID();
         }
 
+        // Where a reply goes: sender 0 is this host itself, and target 0 would reach every peer.
+        private static long Back(long sender) => sender == 0 ? ZNet.GetUID() : sender;
+
         /// <summary>
         /// Do not take the leviathan away from someone who is standing on it.
         /// True means the call was refused and the caller may go no further.
@@ -135,7 +138,7 @@ namespace LeviathanHall
 
             Plugin.Log.LogInfo($"Refused to move hall {hallId.Substring(0, 8)}: {ashore} player(s) aboard.");
             if (ZRoutedRpc.instance != null)
-                ZRoutedRpc.instance.InvokeRoutedRPC(sender, Refused,
+                ZRoutedRpc.instance.InvokeRoutedRPC(Back(sender), Refused,
                     ashore == 1
                         ? "Someone is standing on it. It will not leave without them."
                         : $"{ashore} people are standing on it. It will not leave without them.");
@@ -204,7 +207,7 @@ namespace LeviathanHall
             if (!HallKeys.MayCommand(hallId, sender))
             {
                 if (ZRoutedRpc.instance != null)
-                    ZRoutedRpc.instance.InvokeRoutedRPC(sender, Refused, "That leviathan does not answer to you.");
+                    ZRoutedRpc.instance.InvokeRoutedRPC(Back(sender), Refused, "That leviathan does not answer to you.");
                 return;
             }
             ZDO host = Hall.FindHostZdo(hallId);
@@ -228,7 +231,7 @@ namespace LeviathanHall
             // Either way, ask first. A leviathan that comes up at the sound of a
             // horn on the wrong piece of coast is worse than one that stayed down.
             if (ZRoutedRpc.instance != null)
-                ZRoutedRpc.instance.InvokeRoutedRPC(sender, Ask, hallId);
+                ZRoutedRpc.instance.InvokeRoutedRPC(Back(sender), Ask, hallId);
         }
 
         /// <summary>The horn asks before it moves the leviathan.</summary>
@@ -318,7 +321,7 @@ namespace LeviathanHall
             if (!HallKeys.MayCommand(hallId, sender))
             {
                 if (ZRoutedRpc.instance != null)
-                    ZRoutedRpc.instance.InvokeRoutedRPC(sender, Refused, "That leviathan does not answer to you.");
+                    ZRoutedRpc.instance.InvokeRoutedRPC(Back(sender), Refused, "That leviathan does not answer to you.");
                 return;
             }
 
@@ -341,7 +344,7 @@ namespace LeviathanHall
                 Plugin.Log.LogInfo($"Refused to stow hall {hallId.Substring(0, 8)}: " +
                                    $"{ashore} player(s), {creatures} creature(s) aboard.");
                 if (ZRoutedRpc.instance != null)
-                    ZRoutedRpc.instance.InvokeRoutedRPC(sender, Refused, $"It will not go under while {names} standing on it.");
+                    ZRoutedRpc.instance.InvokeRoutedRPC(Back(sender), Refused, $"It will not go under while {names} standing on it.");
                 return;
             }
 

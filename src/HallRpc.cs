@@ -76,9 +76,9 @@ namespace LeviathanHall
                 return;
             }
 
-            // Depart gets no sender here, so its spoken line goes through Tell's sender-0 path on
-            // the server, and PassOn clears the hall's notice without sending it to anyone.
-            Depart(hallId, pos);
+            // Depart gets the sender, so a refusal, the spoken line and the hall's notice go to the
+            // asker.
+            Depart(hallId, pos, sender);
         }
 
         /// <summary>
@@ -212,6 +212,9 @@ namespace LeviathanHall
             ZRoutedRpc.instance.InvokeRoutedRPC(who, Said, text);
         }
 
+        // Where a reply goes: sender 0 is this host itself, and target 0 would reach every peer.
+        static long Back(long sender) { return sender == 0 ? ZNet.GetUID() : sender; }
+
         /// <summary>
         /// Client side: speaks the reason, then undoes the local horn change.
         /// </summary>
@@ -234,7 +237,7 @@ namespace LeviathanHall
             if (players <= 0) return false;
             Plugin.Log.LogInfo("Refused to move hall " + hallId.Substring(0, 8) + ": " + players + " player(s) aboard.");
             // One player gives the singular sentence. Three give "3 people are standing on it…".
-            if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(sender, Refused, players == 1
+            if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(Back(sender), Refused, players == 1
                 ? "Someone is standing on it. It will not leave without them."
                 : players + " people are standing on it. It will not leave without them.");
             return true;
@@ -317,7 +320,7 @@ namespace LeviathanHall
 
             if (!HallKeys.MayCommand(hallId, sender))
             {
-                if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(sender, Refused, "That leviathan does not answer to you.");
+                if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(Back(sender), Refused, "That leviathan does not answer to you.");
                 return;
             }
 
@@ -346,7 +349,7 @@ namespace LeviathanHall
             {
                 // The Ask goes only to the sender and carries whether the hall is stowed, so the
                 // client can word its choices.
-                if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(sender, Ask, hallId, stowed);
+                if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(Back(sender), Ask, hallId, stowed);
             }
         }
 
@@ -396,7 +399,7 @@ namespace LeviathanHall
             if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
             if (!HallKeys.MayCommand(hallId, sender))
             {
-                if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(sender, Refused, "That leviathan does not answer to you.");
+                if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(Back(sender), Refused, "That leviathan does not answer to you.");
                 return;
             }
             var host = Hall.FindHostZdo(hallId);
@@ -420,13 +423,13 @@ namespace LeviathanHall
             // Its reason for failing goes to the sender unchanged.
             if (!Ocean.TryFindSpot(pos, Vector3.forward, hallId, out var target, out string why))
             {
-                if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(sender, Refused, why);
+                if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(Back(sender), Refused, why);
                 return;
             }
             if (!Hall.DestinationClear(hallId, target, out int clashed))
             {
                 Plugin.Log.LogWarning("Refused to move hall " + hallId + ": " + clashed + " piece(s) already there.");
-                if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(sender, Refused, "Something is already built there. The leviathan will not come up through it.");
+                if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(Back(sender), Refused, "Something is already built there. The leviathan will not come up through it.");
                 return;
             }
 
@@ -471,7 +474,7 @@ namespace LeviathanHall
             if (host != null && !Hall.DestinationClear(hallId, host.GetPosition(), out int clashed))
             {
                 Plugin.Log.LogInfo("Refused to raise hall " + hallId + " in place: " + clashed + " piece(s) built within the hall radius.");
-                if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(sender, Refused, "Something is built where it would surface.");
+                if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(Back(sender), Refused, "Something is built where it would surface.");
                 return;
             }
             Announce(hallId);
@@ -488,7 +491,7 @@ namespace LeviathanHall
             if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
             if (!HallKeys.MayCommand(hallId, sender))
             {
-                if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(sender, Refused, "That leviathan does not answer to you.");
+                if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(Back(sender), Refused, "That leviathan does not answer to you.");
                 return;
             }
             var host = Hall.FindHostZdo(hallId);
@@ -508,7 +511,7 @@ namespace LeviathanHall
                     : droppedPlayers > 0 ? (droppedPlayers == 1 ? "you are" : droppedPlayers + " of you are")
                     : droppedSprites + " tamed creature(s) are";
                 Plugin.Log.LogInfo("Refused to stow hall " + hallId.Substring(0, 8) + ": " + droppedPlayers + " player(s), " + droppedSprites + " creature(s) aboard.");
-                if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(sender, Refused, "It will not go under while " + left + " standing on it.");
+                if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(Back(sender), Refused, "It will not go under while " + left + " standing on it.");
                 return;
             }
 
@@ -548,18 +551,18 @@ namespace LeviathanHall
             if (!HallKeys.IsServerAdmin(sender))
             {
                 Plugin.Log.LogWarning("Refused lh_recover for hall " + hallId + " — caller is not a server admin.");
-                if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(sender, Refused, "Only a server admin can do that.");
+                if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(Back(sender), Refused, "Only a server admin can do that.");
                 return;
             }
             var host = Hall.FindHostZdo(hallId);
-            if (host == null) { if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(sender, Refused, "No such leviathan."); return; }
+            if (host == null) { if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(Back(sender), Refused, "No such leviathan."); return; }
             int cleared = HallKeys.Release(host);
             Plugin.Log.LogInfo("lh_recover: cleared " + cleared + " key(s) from hall " + hallId + ".");
             // A stowed hall is raised at once, and that raise can itself be refused. For a raised
             // hall, the Refused RPC carries the notice, so the client also runs its horn Revert.
             if (Hall.IsStowed(host))
                 RaiseInPlace(hallId, sender);
-            else if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(sender, Refused, "Released. Equip a horn on its back to bind it.");
+            else if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(Back(sender), Refused, "Released. Equip a horn on its back to bind it.");
         }
 
         // Ask the server how a hall looks — its members, their distance from the hall, whether it
@@ -569,7 +572,7 @@ namespace LeviathanHall
             // Server side: builds a text report and sends it to the sender as Reported.
             if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
             var host = Hall.FindHostZdo(hallId);
-            if (host == null) { if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(sender, Reported, "No such hall on the server."); return; }
+            if (host == null) { if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(Back(sender), Reported, "No such hall on the server."); return; }
             Vector3 pos = host.GetPosition();
             var members = Hall.Members(hallId, host.m_uid);
             var sb = new StringBuilder();
@@ -591,7 +594,7 @@ namespace LeviathanHall
             // The summary line always comes last, after any member lines.
             sb.Append("SERVER: hall at (" + pos.x.ToString("0.0") + ", " + pos.y.ToString("0.0") + ", " + pos.z.ToString("0.0") +
                       ") — " + members.Count + " member(s)" + (Hall.IsStowed(host) ? ", stowed." : ", up."));
-            if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(sender, Reported, sb.ToString());
+            if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(Back(sender), Reported, sb.ToString());
         }
 
         static void OnReported(long sender, string text)
@@ -723,7 +726,7 @@ namespace LeviathanHall
             }
             // The reply gives the hall's stowed state, the distance and whether a gangway exists,
             // in the parameter order that OnStated registers.
-            if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(sender, Stated, hallId, Hall.IsStowed(host), dist, Bridge.Exists(hallId));
+            if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(Back(sender), Stated, hallId, Hall.IsStowed(host), dist, Bridge.Exists(hallId));
         }
 
         static void OnStated(long sender, string hallId, bool stowed, float dist, bool bridge)

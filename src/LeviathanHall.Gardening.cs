@@ -158,7 +158,7 @@ namespace LeviathanHall
             if (IsPlant(ghost) && Planter.Supports(pos)) return true;
             // A foundation beside an existing deck needs no Leviathan check. This lets a deck be
             // extended piece by piece.
-            if (foundation && NearDeck(pos)) return true;
+            if (foundation && NearDeck(pos, ghost)) return true;
 
             // anything else must be at an anchored Leviathan, and a foundation must also
             // sit at sea level — it is the keel, not a pillar
@@ -188,12 +188,12 @@ namespace LeviathanHall
             return false;
         }
 
-        // within reach of a deck presently laid, whoever owns it
-        private static bool NearDeck(Vector3 pos)
+        // within reach of a deck presently laid, whoever owns it; the ghost itself is no deck
+        private static bool NearDeck(Vector3 pos, GameObject ghost)
         {
             foreach (Piece piece in UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None))
             {
-                if (piece == null) continue;
+                if (piece == null || piece.gameObject == ghost) continue;
                 if (Utils.GetPrefabName(piece.gameObject) != "LH_sea_foundation") continue;
                 // Squared distance: 3 × 3 = 9.
                 if ((piece.transform.position - pos).sqrMagnitude <= DeckSpan * DeckSpan) return true;
@@ -233,8 +233,10 @@ namespace LeviathanHall
             if (cam == null) return;
 
             float range = __instance.m_maxPlaceDistance + 2f;
-            foreach (RaycastHit h in UnityEngine.Physics.RaycastAll(
-                cam.transform.position, cam.transform.forward, range))
+            // RaycastAll returns hits in no guaranteed order, so they are sorted nearest first.
+            RaycastHit[] hits = UnityEngine.Physics.RaycastAll(cam.transform.position, cam.transform.forward, range);
+            Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
+            foreach (RaycastHit h in hits)
             {
                 Leviathan lev = h.collider != null ? h.collider.GetComponentInParent<Leviathan>() : null;
                 if (lev == null || !LeviathanAnchor.IsAnchored(lev)) continue;   // not a hall — leave it to vanilla

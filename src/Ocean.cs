@@ -164,13 +164,13 @@ namespace LeviathanHall
             // host record cannot be found.
             float[] outline = new float[Headings];
             for (int d = 0; d < Headings; d++) outline[d] = Body;
+            Disbelieved = 0;
 
             ZDO host = string.IsNullOrEmpty(hallId) ? null : Hall.FindHostZdo(hallId);
             if (host == null) return outline;
             // Members farther out than the hall radius plus Body, 48 + 20 = 68 m with no config
             // entry, are counted as disbelieved and ignored.
             float limit = (Plugin.HallRadius != null ? Plugin.HallRadius.Value : 48f) + Body;
-            Disbelieved = 0;
 
             Quaternion inverse = host.GetRotation();
             foreach (ZDO zdo in Hall.Members(hallId, host.m_uid))

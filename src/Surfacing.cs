@@ -26,9 +26,9 @@ namespace LeviathanHall
     {
         /// <summary>
         /// State of one move, kept in Active until Finish. HostY is the host record's height at
-        /// Begin, or float.MaxValue with no host, and is the reference for Stale. Rigid runs
-        /// parallel to Objects index for index, and Rescan refills both every tick. Top is the
-        /// highest object placed by the last Sink.
+        /// Begin, or at the first Rescan that finds a host Begin could not, and is the reference
+        /// for Stale. Rigid runs parallel to Objects index for index, and Rescan refills both
+        /// every tick. Top is the highest object placed by the last Sink.
         /// </summary>
         private class Rising
         {
@@ -71,11 +71,18 @@ namespace LeviathanHall
             ZDO host = Hall.FindHostZdo(hallId);
 
             /// One journey per structure. A second request while one is already
-            /// under way replaces it rather than competing with it.
-            Active.RemoveAll(delegate(Rising r) { return r.HallId == hallId; });
+            /// under way replaces it rather than competing with it, and takes over
+            /// the syncs the replaced one switched off, to switch them back on at its end.
+            List<ZSyncTransform> carried = new List<ZSyncTransform>();
+            Active.RemoveAll(delegate(Rising r)
+            {
+                if (r.HallId != hallId) return false;
+                carried.AddRange(r.Suspended);
+                return true;
+            });
 
-            // The host may be null here. Rescan can still find it later, but HostY and Depth keep
-            // the values taken now.
+            // The host may be null here. Rescan can still find it later and then takes HostY from
+            // it, but Depth keeps the value taken now.
             Active.Add(new Rising
             {
                 HallId = hallId,
@@ -86,9 +93,10 @@ namespace LeviathanHall
                 Host = host
             });
             Plugin.Debug((sinking ? "Submerging" : "Surfacing") + " " + hallId + ".");
-            // The entry just added is the last one in Active; it is read back only for the log
-            // line.
+            // The entry just added is the last one in Active; it is read back for the syncs it
+            // takes over and for the log line.
             Rising rising = Active[Active.Count - 1];
+            rising.Suspended.UnionWith(carried);
             Blackbox.Line(string.Format("{0} begins {1}: host record y={2:0.0}, ",
                 sinking ? "SINK" : "RISE", Tag(hallId), rising.HostY)
                 + string.Format("animation depth {0:0.0}, delay {1:0.0}s, ", rising.Depth, sinking ? 0f : Hold)
@@ -369,8 +377,13 @@ namespace LeviathanHall
                     sync.enabled = false;
                     r.Suspended.Add(sync);
                 }
-                // A host found here replaces the record taken at Begin.
-                if (Hall.GetId(zdo) == r.HallId) r.Host = zdo;
+                // A host found here replaces the record taken at Begin. One that Begin could not
+                // find also gives the height the move is measured from.
+                if (Hall.GetId(zdo) == r.HallId)
+                {
+                    if (r.HostY == float.MaxValue) r.HostY = zdo.GetPosition().y;
+                    r.Host = zdo;
+                }
                 r.Objects.Add(view);
                 /// Building pieces without a sync of their own are placed from
                 /// the host's record.

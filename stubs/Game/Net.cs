@@ -172,6 +172,8 @@ public partial class ZDOMan
         foreach (ZDOPeer peer in m_peers) peer.ForceSendZDO(id);
     }
 
+    public void AddToSector(ZDO zdo, ZoneSystem.SectorIndex sector) => File(zdo, sector);
+
     public void RemoveFromSector(ZDO zdo, ZoneSystem.SectorIndex sector)
     {
         if (m_objectsBySector.TryGetValue(sector, out List<ZDO> list) && list.Remove(zdo) && list.Count == 0)

@@ -185,6 +185,10 @@ namespace LeviathanHall.Tests
             Assert.False(Hall.IsStowed(host));
             Assert.Equal(new Vector3(0f, 30f, 185f), host.GetPosition());
             Assert.True(Surfacing.Animating(id));
+
+            // Sent down again while it still rises: the leviathan's transform sync is back on once the moves end.
+            World.Run("goto 0 120", "key H", "click Send it beneath the waves", "wait 20");
+            Assert.True(HallSetup.Leviathan().GetComponent<ZSyncTransform>().enabled);
         }
 
         [Fact]
