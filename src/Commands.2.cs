@@ -273,10 +273,10 @@ namespace LeviathanHall
             foreach (ZDO member in members)
             {
                 Vector3 off = member.GetPosition() - origin;
-                // Without ZNetScene or a known prefab, the prefab hash is printed in place of a name.
-                string prefab = ZNetScene.instance != null && ZNetScene.instance.GetPrefab(member.GetPrefab()) != null ? Utils.GetPrefabName(ZNetScene.instance.GetPrefab(member.GetPrefab())) : member.GetPrefab().ToString();
-                // Only pieces carry an expected point — plants and loot stay put.
                 GameObject g = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(member.GetPrefab()) : null;
+                // Without ZNetScene or a known prefab, the prefab hash is printed in place of a name.
+                string prefab = g != null ? Utils.GetPrefabName(g) : member.GetPrefab().ToString();
+                // Only pieces carry an expected point — plants and loot stay put.
                 // A member counts as a piece only if its prefab root has a WearNTear.
                 bool isPiece = g != null && g.GetComponent<WearNTear>() != null;
                 string note = "";

@@ -408,13 +408,13 @@ namespace LeviathanHall
             {
                 var p = m.GetPosition();
                 var from = p - origin;
-                var name = ZNetScene.instance != null && ZNetScene.instance.GetPrefab(m.GetPrefab()) != null
-                    ? Utils.GetPrefabName(ZNetScene.instance.GetPrefab(m.GetPrefab()))
+                var prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(m.GetPrefab()) : null;
+                var name = prefab != null
+                    ? Utils.GetPrefabName(prefab)
                     : m.GetPrefab().ToString();
 
                 // Where the record says it SHOULD be. This is the number that exposes drift —
                 // or the lack of it.
-                var prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(m.GetPrefab()) : null;
                 var isWear = prefab != null && prefab.GetComponent<WearNTear>() != null;
                 string expected = "";
                 // Only pieces with a WearNTear component are checked against the position their
