@@ -9,7 +9,7 @@ using UnityEngine;
 namespace LeviathanHall
 {
     // ---------------------------------------------------------------------
-    // ### 2. PLANTING — crops on the planter, pieces on an anchored Leviathan
+    // PLANTING — crops on the planter, pieces on an anchored Leviathan
     // ---------------------------------------------------------------------
     [HarmonyPatch(typeof(Player), nameof(Player.UpdatePlacementGhost))]
     internal static class PlacementPatch

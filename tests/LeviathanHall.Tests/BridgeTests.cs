@@ -6,7 +6,7 @@ using Xunit;
 
 namespace LeviathanHall.Tests
 {
-    /// <summary>Issue 3: the gangway from a hall on an anchored leviathan to the island's shore.</summary>
+    /// <summary>The gangway from a hall on an anchored leviathan to the island's shore.</summary>
     public class BridgeTests
     {
         /// <summary>A fresh world with an anchored leviathan off the shore and one sea foundation on its back; its hall id.</summary>

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace LeviathanHall.Tests
 {
-    /// <summary>Issue 10: lh_dump, lh_catalogue, lh_holes and lh_probe.</summary>
+    /// <summary>lh_dump, lh_catalogue, lh_holes and lh_probe.</summary>
     public class DiagnosticsTests
     {
         /// <summary>A willing leviathan off the shore with three foundations on its back, 2 m to either side 5 m aft of its middle

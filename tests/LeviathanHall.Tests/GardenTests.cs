@@ -6,7 +6,7 @@ using Object = UnityEngine.Object;
 
 namespace LeviathanHall.Tests
 {
-    /// <summary>Issue 8: planters, their soil, crops on the hall, and the crop commands.</summary>
+    /// <summary>Planters, their soil, crops on the hall, and the crop commands.</summary>
     public class GardenTests
     {
         static string At(Vector3 p) => string.Format(CultureInfo.InvariantCulture, "{0:0.###} {1:0.###} {2:0.###}", p.x, p.y, p.z);

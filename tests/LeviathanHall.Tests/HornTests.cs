@@ -6,7 +6,7 @@ using Xunit;
 
 namespace LeviathanHall.Tests
 {
-    /// <summary>Issue 7: the binding horn, its menu, and the hall's travels (bring, stow, raise, recover, gestures, surfacing).</summary>
+    /// <summary>The binding horn, its menu, and the hall's travels (bring, stow, raise, recover, gestures, surfacing).</summary>
     public class HornTests
     {
         static Player Me => Player.m_localPlayer;

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace LeviathanHall.Tests
 {
-    /// <summary>Issue 5: summoning, anchoring and taming leviathans, the willing roll, holding them still, growth on the back.</summary>
+    /// <summary>Summoning, anchoring and taming leviathans, the willing roll, holding them still, growth on the back.</summary>
     public class LeviathanTests
     {
         static Leviathan Only() => UnityEngine.Object.FindObjectsByType<Leviathan>(FindObjectsSortMode.None).Single();

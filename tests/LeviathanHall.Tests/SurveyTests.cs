@@ -5,7 +5,7 @@ using Xunit;
 
 namespace LeviathanHall.Tests
 {
-    /// <summary>Issue 4: lh_survey, a read-only look at whether and where a hall could be called.</summary>
+    /// <summary>lh_survey, a read-only look at whether and where a hall could be called.</summary>
     public class SurveyTests
     {
         /// <summary>Every record in the world with its revision and place.</summary>
