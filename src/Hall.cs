@@ -106,8 +106,8 @@ namespace LeviathanHall
 
             // These lists are created only when a bad record turns up, so the usual scan allocates
             // nothing extra.
-            List<ZDO> wrongMine = null;
-            List<ZDO> wrongSea = null;
+            List<ZDO> vehicles = null;
+            List<ZDO> strays = null;
             foreach (KeyValuePair<ZDOID, ZDO> kv in ZDOMan.instance.m_objectsByID)
             {
                 ZDO zdo = kv.Value;
@@ -124,8 +124,8 @@ namespace LeviathanHall
 
                 // A vehicle tagged as a member is released rather than carried; so is a piece whose
                 // recorded home lies far outside the hall.
-                if (IsVehicleRecord(zdo)) (wrongMine ?? (wrongMine = new List<ZDO>())).Add(zdo);
-                else if (HomeIsImpossible(zdo)) (wrongSea ?? (wrongSea = new List<ZDO>())).Add(zdo);
+                if (IsVehicleRecord(zdo)) (vehicles ?? (vehicles = new List<ZDO>())).Add(zdo);
+                else if (HomeIsImpossible(zdo)) (strays ?? (strays = new List<ZDO>())).Add(zdo);
                 else result.Add(zdo);
             }
 
@@ -134,10 +134,10 @@ namespace LeviathanHall
             {
                 // On a client these records are only left out of the result, with their tags
                 // unchanged, so they are filtered again on each call until a server releases them.
-                if (wrongMine != null)
-                    foreach (ZDO z in wrongMine) Disown(z);
-                if (wrongSea != null)
-                    foreach (ZDO z in wrongSea) Estrange(z);
+                if (vehicles != null)
+                    foreach (ZDO z in vehicles) Disown(z);
+                if (strays != null)
+                    foreach (ZDO z in strays) Estrange(z);
             }
             // The result holds only carried pieces: no host, players, leviathans, vehicles or
             // strays.
@@ -481,20 +481,20 @@ namespace LeviathanHall
                 if (!isHost && IsVehicle(view.gameObject)) continue;
 
                 // By default the target is the position stored in the object's own record.
-                Vector3 localPos = zdo.GetPosition();
+                Vector3 place = zdo.GetPosition();
                 Vector3 target; Quaternion targetRot;
                 // Rigid pieces with an offset use the host-derived place instead, and a gap of
                 // more than 1m from their own record counts as diverged.
                 if (!isHost && host != null && Rigid(view) && TryExpected(zdo, host, out target, out targetRot))
                 {
-                    if ((target - localPos).sqrMagnitude > 1f) diverged++;
-                    localPos = target;
+                    if ((target - place).sqrMagnitude > 1f) diverged++;
+                    place = target;
                 }
 
                 // 0.0001 is 1cm squared. Anything closer is left alone and not counted as moved.
-                if ((view.transform.position - localPos).sqrMagnitude < 0.0001f) continue;
+                if ((view.transform.position - place).sqrMagnitude < 0.0001f) continue;
 
-                view.transform.position = localPos;
+                view.transform.position = place;
                 view.transform.rotation = zdo.GetRotation();
                 moved++;
             }
@@ -1081,7 +1081,7 @@ namespace LeviathanHall
             ZNetScene scene = ZNetScene.instance;
             float r = Plugin.HallRadius != null ? Plugin.HallRadius.Value : 48f;
             float r2 = r * r;
-            float dz = 60f;
+            float vertical = 60f;
             foreach (KeyValuePair<ZDOID, ZDO> kv in man.m_objectsByID)
             {
                 ZDO z = kv.Value;
@@ -1090,9 +1090,9 @@ namespace LeviathanHall
                 // block itself.
                 if (z.GetString(HostKey, "") == hallId) continue;             // our own pieces
                 Vector3 p = z.GetPosition();
-                if (Mathf.Abs(p.y - pos.y) > dz) continue;
-                float dx = p.x - pos.x, dy = p.z - pos.z;
-                if (dx * dx + dy * dy > r2) continue;
+                if (Mathf.Abs(p.y - pos.y) > vertical) continue;
+                float dx = p.x - pos.x, dz = p.z - pos.z;
+                if (dx * dx + dz * dz > r2) continue;
                 // Only what is actually built on this spot counts.
                 if (scene != null)
                 {
