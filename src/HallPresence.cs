@@ -50,9 +50,9 @@ namespace LeviathanHall
             if (local == null) return;
             if (ZNetScene.instance == null || ZDOMan.instance == null) return;
 
-            Leviathan hall = LeviathanAnchor.FindNearest(local.transform.position, LookRange);
-            if (hall == null) return;
-            ZDO host = hall.m_nview != null ? hall.m_nview.GetZDO() : null;
+            Leviathan leviathan = LeviathanAnchor.FindNearest(local.transform.position, LookRange);
+            if (leviathan == null) return;
+            ZDO host = leviathan.m_nview != null ? leviathan.m_nview.GetZDO() : null;
             string hallId = host != null ? Hall.GetId(host) : null;
             if (string.IsNullOrEmpty(hallId)) return;
 
