@@ -259,14 +259,14 @@ namespace LeviathanHall
                 var at = gen.transform.position;
                 // A generator without a dome uses its own position, so its drift reads 0.0 and is
                 // reported as ok.
-                var doneAt = gen.m_shieldDome != null ? gen.m_shieldDome.transform.position : at;
-                var drift = Vector3.Distance(at, doneAt);
+                var domeAt = gen.m_shieldDome != null ? gen.m_shieldDome.transform.position : at;
+                var drift = Vector3.Distance(at, domeAt);
 
                 Line($"  generator at {at}");
-                Line($"    dome at {doneAt} — drift {drift:0.0}m "
+                Line($"    dome at {domeAt} — drift {drift:0.0}m "
                      + (drift < 0.5f ? "(ok)" : "(THE BUBBLE IS NOT ON ITS GENERATOR)"));
                 Line($"    radius {gen.m_radius:0.0}, fuel {gen.GetFuel():0}/{gen.m_maxFuel}");
-                Line($"    you are {Vector3.Distance(doneAt, here):0.0}m from the dome centre");
+                Line($"    you are {Vector3.Distance(domeAt, here):0.0}m from the dome centre");
 
                 var dome = gen.m_shieldDome;
                 if (dome != null)
