@@ -572,7 +572,7 @@ namespace LeviathanHall
         /// Each hit subtracts its total damage; for example, hits of 30 leave 50, then 20, then
         /// -10, and the third hit clears the tree.
         /// </summary>
-        private float _health = 80f;
+        private float _health = Growth.Health;
 
         public DestructibleType GetDestructibleType() => DestructibleType.Tree;
 
