@@ -117,13 +117,13 @@ namespace LeviathanHall
             // carry different hall ids, whichever the physics query returned first wins.
             foreach (ZNetView neighbour in Touching(go))
             {
-                ZDO ntz = neighbour.GetZDO();
-                if (ntz == null)
+                ZDO neighbourZdo = neighbour.GetZDO();
+                if (neighbourZdo == null)
                 {
                     continue;
                 }
 
-                string tagged = ntz.GetString("LH_host", "");
+                string tagged = neighbourZdo.GetString("LH_host", "");
                 if (!string.IsNullOrEmpty(tagged))
                 {
                     return tagged;
@@ -140,12 +140,12 @@ namespace LeviathanHall
                     continue;
                 }
 
-                ZDO tz = lev.m_nview != null ? lev.m_nview.GetZDO() : null;
-                if (tz != null)
+                ZDO levZdo = lev.m_nview != null ? lev.m_nview.GetZDO() : null;
+                if (levZdo != null)
                 {
                     // The id is whatever Hall.EnsureId returns for the creature's ZDO, the same
                     // call AdoptLoaded uses, so both paths agree on the id.
-                    return Hall.EnsureId(tz);
+                    return Hall.EnsureId(levZdo);
                 }
             }
 
@@ -316,45 +316,45 @@ namespace LeviathanHall
             int visited = 0;
             while (following.Count > 0 && visited < 400)
             {
-                GameObject loc = following[following.Count - 1];
+                GameObject current = following[following.Count - 1];
                 following.RemoveAt(following.Count - 1);
                 visited++;
 
-                foreach (ZNetView neighbour in Touching(loc))
+                foreach (ZNetView neighbour in Touching(current))
                 {
-                    GameObject nn = neighbour.gameObject;
-                    if (!walked.Add(nn))
+                    GameObject other = neighbour.gameObject;
+                    if (!walked.Add(other))
                     {
                         continue;
                     }
 
                     // Non-piece objects such as the Leviathan itself are not walked through, so
                     // contact via the creature's body never carries ground to a piece.
-                    if (nn.GetComponent<Piece>() == null)
+                    if (other.GetComponent<Piece>() == null)
                     {
                         continue;
                     }
 
                     // Bridges and sea foundations end the chain. A structure linked to shore only
                     // through one of them still counts as floating.
-                    if (Bridge.IsOurs(nn))
+                    if (Bridge.IsOurs(other))
                     {
                         continue;
                     }
 
-                    if (Utils.GetPrefabName(nn) == "LH_sea_foundation")
+                    if (Utils.GetPrefabName(other) == "LH_sea_foundation")
                     {
                         continue;
                     }
 
                     // Ground is tested when a neighbour is first found, not when it is taken off
                     // the list. The start piece itself is tested by the caller's TouchesGround.
-                    if (TouchesGround(nn))
+                    if (TouchesGround(other))
                     {
                         return true;
                     }
 
-                    following.Add(nn);
+                    following.Add(other);
                 }
             }
 
@@ -698,13 +698,13 @@ namespace LeviathanHall
                 return 0;
             }
 
-            ZDO maZdo = lev.m_nview.GetZDO();
-            if (maZdo == null)
+            ZDO hostZdo = lev.m_nview.GetZDO();
+            if (hostZdo == null)
             {
                 return 0;
             }
 
-            string hall = Hall.EnsureId(maZdo);
+            string hall = Hall.EnsureId(hostZdo);
 
             // Squared distances avoid a square root. For example, the default 48 gives 2304.
             float reach = Plugin.HallRadius != null ? Plugin.HallRadius.Value : 48f;
@@ -740,7 +740,7 @@ namespace LeviathanHall
                     continue;
                 }
 
-                if (ownersOnly && !HallKeys.MayJoin(maZdo, p.GetCreator()))
+                if (ownersOnly && !HallKeys.MayJoin(hostZdo, p.GetCreator()))
                 {
                     continue;
                 }
@@ -761,7 +761,7 @@ namespace LeviathanHall
             }
 
             // Expand by contact only.
-            var clusterQueue = new List<ZNetView>();
+            var cluster = new List<ZNetView>();
             // The search is breadth-first, one wave per loop. The current wave is copied out, and
             // the next wave collects newly found neighbours. The radius limit applies only to
             // seeds, not to this spread.
@@ -789,14 +789,14 @@ namespace LeviathanHall
                     if (ownersOnly)
                     {
                         // A plant has no creator, so it is never taken here.
-                        Piece ip = item.GetComponent<Piece>();
-                        if (ip == null || !HallKeys.MayJoin(maZdo, ip.GetCreator()))
+                        Piece piece = item.GetComponent<Piece>();
+                        if (piece == null || !HallKeys.MayJoin(hostZdo, piece.GetCreator()))
                         {
                             continue;
                         }
                     }
 
-                    clusterQueue.Add(item);
+                    cluster.Add(item);
 
                     foreach (ZNetView neighbour in Touching(item.gameObject))
                     {
@@ -814,9 +814,9 @@ namespace LeviathanHall
             }
 
             // Members of the cluster that touch something resting on the ground.
-            var root = new HashSet<ZNetView>();
+            var attached = new HashSet<ZNetView>();
             var queue = new List<ZNetView>();
-            foreach (ZNetView item in clusterQueue)
+            foreach (ZNetView item in cluster)
             {
                 // Land roots are cluster members touching an eligible object that rests on
                 // terrain. Those grounded objects never entered the cluster themselves.
@@ -825,7 +825,7 @@ namespace LeviathanHall
                     continue;
                 }
 
-                if (root.Add(item))
+                if (attached.Add(item))
                 {
                     queue.Add(item);
                 }
@@ -836,11 +836,11 @@ namespace LeviathanHall
             {
                 // Land attachment spreads wave by wave, but only to objects already in the
                 // cluster.
-                List<ZNetView> remaining = queue;
+                List<ZNetView> wave = queue;
                 queue = new List<ZNetView>();
-                foreach (ZNetView parent in remaining)
+                foreach (ZNetView member in wave)
                 {
-                    foreach (ZNetView neighbour in Touching(parent.gameObject))
+                    foreach (ZNetView neighbour in Touching(member.gameObject))
                     {
                         if (!CanBelong(neighbour))
                         {
@@ -855,12 +855,12 @@ namespace LeviathanHall
                         }
 
                         // The membership check is a linear search of the cluster list.
-                        if (!clusterQueue.Contains(neighbour))
+                        if (!cluster.Contains(neighbour))
                         {
                             continue;
                         }
 
-                        if (root.Add(neighbour))
+                        if (attached.Add(neighbour))
                         {
                             queue.Add(neighbour);
                         }
@@ -871,9 +871,9 @@ namespace LeviathanHall
             // Candidates are cluster members not attached to land, which are exactly the objects
             // the tagging loop will offer to Tag.
             int candidates = 0;
-            foreach (ZNetView item in clusterQueue)
+            foreach (ZNetView item in cluster)
             {
-                if (!root.Contains(item))
+                if (!attached.Contains(item))
                 {
                     candidates++;
                 }
@@ -886,7 +886,7 @@ namespace LeviathanHall
                 if (candidates == 0)
                 {
                     Plugin.Log.LogWarning("Reset refused: re-derivation found nothing, so existing members were left alone.");
-                    Left = root.Count;
+                    Left = attached.Count;
                     return -1;
                 }
 
@@ -898,9 +898,9 @@ namespace LeviathanHall
 
             int adopted = 0;
             var adoptedIds = new List<string>();
-            foreach (ZNetView item in clusterQueue)
+            foreach (ZNetView item in cluster)
             {
-                if (root.Contains(item))
+                if (attached.Contains(item))
                 {
                     continue;
                 }
@@ -929,12 +929,12 @@ namespace LeviathanHall
             }
 
             // Left and Counted reflect this run only. Callers read them after the return.
-            Left = root.Count;
+            Left = attached.Count;
             Counted = candidates;
 
             Plugin.Log.LogInfo(
                 "Adopted " + adopted + " new object(s) into hall " + hall +
-                " (" + candidates + " in all); left " + root.Count + " attached to land.");
+                " (" + candidates + " in all); left " + attached.Count + " attached to land.");
 
             if (adopted > 0)
             {
