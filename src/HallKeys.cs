@@ -156,14 +156,14 @@ namespace LeviathanHall
         /// May this player join the hall? A hall with no key holders admits anyone; otherwise only
         /// key holders.
         /// </summary>
-        internal static bool MayJoin(ZDO host, long creator)
+        internal static bool MayJoin(ZDO host, long playerId)
         {
             // An unknown hall or player is refused outright, before the open-hall rule below is
             // considered.
             if (host == null) return false;
-            if (creator == 0) return false;
+            if (playerId == 0) return false;
             HashSet<long> list = Keys(host);
-            return list.Count == 0 || list.Contains(creator);
+            return list.Count == 0 || list.Contains(playerId);
         }
 
         /// <summary>
