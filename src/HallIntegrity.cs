@@ -258,7 +258,7 @@ namespace LeviathanHall
 
                 // The same 0.5 tolerance decides "misplaced". worst tracks the largest error in
                 // metres among misplaced members only.
-                int off = 0;
+                int misplaced = 0;
                 int noRecord = 0;
                 int portals = 0;
                 float worst = 0f;
@@ -290,7 +290,7 @@ namespace LeviathanHall
                         continue;
                     }
 
-                    off++;
+                    misplaced++;
                     worst = Mathf.Max(worst, d);
                 }
 
@@ -299,7 +299,7 @@ namespace LeviathanHall
                 Plugin.Log.LogInfo(
                     "STATE hall=" + hall.Substring(0, 8) + " at " + host.GetPosition() + " " +
                     "members=" + members.Count + " portals=" + portals + " " +
-                    "misplaced=" + off + " worst=" + worst.ToString("0.0") + "m unrecorded=" + noRecord);
+                    "misplaced=" + misplaced + " worst=" + worst.ToString("0.0") + "m unrecorded=" + noRecord);
             }
         }
 
