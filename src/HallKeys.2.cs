@@ -104,20 +104,20 @@ namespace LeviathanHall
             var hostZdo = Hall.FindHostZdo(hallId);
             if (hostZdo == null) return false;
 
-            var even = PlayerOf(sender);
+            var playerId = PlayerOf(sender);
             var keys = Keys(hostZdo);
             // With no keys, the command is always allowed. A key is written only when the player
             // id resolves.
             if (keys.Count == 0)
             {
-                if (even != 0) Grant(hostZdo, even);
+                if (playerId != 0) Grant(hostZdo, playerId);
                 return true;
             }
             // A sender whose player id cannot be resolved is refused once any key exists.
-            if (even != 0 && keys.Contains(even)) return true;
+            if (playerId != 0 && keys.Contains(playerId)) return true;
 
             Plugin.Log.LogWarning(
-                $"Refused a command for hall {hallId.Substring(0, 8)} from player {even} — not a key holder.");
+                $"Refused a command for hall {hallId.Substring(0, 8)} from player {playerId} — not a key holder.");
             return false;
         }
 
@@ -129,16 +129,16 @@ namespace LeviathanHall
         {
             var hostZdo = Hall.FindHostZdo(hallId);
             if (hostZdo == null) return;
-            var even = PlayerOf(sender);
-            if (even == 0) return;
+            var playerId = PlayerOf(sender);
+            if (playerId == 0) return;
 
             // An existing holder returns quietly, with no range check and no log.
-            if (Keys(hostZdo).Contains(even)) return; // already holds one
+            if (Keys(hostZdo).Contains(playerId)) return; // already holds one
 
             if (!PositionOf(sender, out var pos))
             {
                 Plugin.Log.LogWarning(
-                    $"Cannot place player {even} — no key granted.");
+                    $"Cannot place player {playerId} — no key granted.");
                 return;
             }
             // Measured to the host ZDO's stored position: 80.0 m is granted, 80.1 m is refused.
@@ -146,11 +146,11 @@ namespace LeviathanHall
             if (far > ClaimRange)
             {
                 Plugin.Log.LogWarning(
-                    $"Player {even} asked for a key to hall {hallId.Substring(0, 8)} " +
+                    $"Player {playerId} asked for a key to hall {hallId.Substring(0, 8)} " +
                     $"from {far:0}m away — refused.");
                 return;
             }
-            Grant(hostZdo, even);
+            Grant(hostZdo, playerId);
         }
     }
 }
