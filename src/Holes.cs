@@ -916,7 +916,7 @@ namespace LeviathanHall
             // Rows still sick are returned. A member with no object, or one whose Examine throws,
             // keeps its old row, so it stays a patient.
             lostSight = 0;
-            var out_ = new List<State>();
+            var stillSick = new List<State>();
             ZNetScene scene = ZNetScene.instance;
             Camera cam = Eye();
             // One camera and frustum serve every fresh reading in this check.
@@ -927,13 +927,13 @@ namespace LeviathanHall
                 ZNetView view = scene != null && old.Zdo != null ? scene.FindInstance(old.Zdo) : null;
                 if (view == null || !view.IsValid() || view.gameObject == null)
                 {
-                    out_.Add(old); // still not there
+                    stillSick.Add(old); // still not there
                     continue;
                 }
 
                 State fresh;
                 try { fresh = Examine(old.Zdo, view, cam, planes); }
-                catch { out_.Add(old); continue; }
+                catch { stillSick.Add(old); continue; }
 
                 // A change may have MOVED it out of sight: that is not a fix, so it is counted
                 // apart rather than as closed.
@@ -941,10 +941,10 @@ namespace LeviathanHall
 
                 // A fresh row that is no longer sick is dropped, and that drop is what Treat
                 // counts as closed.
-                if (fresh.Sick) out_.Add(fresh);
+                if (fresh.Sick) stillSick.Add(fresh);
             }
 
-            return out_;
+            return stillSick;
         }
 
         /// <summary>
