@@ -1204,7 +1204,7 @@ namespace LeviathanHall
             go.transform.position = away + Vector3.up * 0.002f;
             go.transform.position = away;
             yield return new WaitForSecondsRealtime(2f);
-            float lagFree = Lag(go, baseline, log, $"static flags cleared ({cleared})");
+            float lagUnstatic = Lag(go, baseline, log, $"static flags cleared ({cleared})");
 
             // tally.Lods, the count PokeLods reports, goes into the reading's label.
             Fresh.Tally tally = new Fresh.Tally();
@@ -1217,9 +1217,9 @@ namespace LeviathanHall
             yield return new WaitForSecondsRealtime(1f);
             Lag(go, baseline, log, "put back");
 
-            // The same 0.5 m threshold is used throughout: lagMoved 3.0 and lagFree 0.1 names the
+            // The same 0.5 m threshold is used throughout: lagMoved 3.0 and lagUnstatic 0.1 names the
             // static flags; lagMoved 0.2 says the picture followed.
-            string verdict = (lagMoved > 0.5f && lagFree <= 0.5f)
+            string verdict = (lagMoved > 0.5f && lagUnstatic <= 0.5f)
                 ? "The picture did NOT follow until the static flags were cleared. That is the mechanism."
                 : (lagMoved > 0.5f && lagLod <= 0.5f)
                   ? "The picture did NOT follow until the LOD group was refreshed."
@@ -1231,7 +1231,7 @@ namespace LeviathanHall
             Say(verdict);
             Say("Did you SEE it jump up and come back? That matters as much as the numbers — tell me.");
             Blackbox.Line($"experiment {Name(go)}: flags={flags} lagMoved={lagMoved:0.00} "
-                          + $"lagUnstatic={lagFree:0.00} lagLod={lagLod:0.00} held={held}");
+                          + $"lagUnstatic={lagUnstatic:0.00} lagLod={lagLod:0.00} held={held}");
 
             string file = Save("experiment", log);
             if (file != null) Say("Written to " + file);
