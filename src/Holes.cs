@@ -1288,7 +1288,7 @@ namespace LeviathanHall
             Say($"Treating anything beyond {mark:0.0}m as broken"
                 + (cutoff > 0f ? " (your number)." : " — pass a distance to lh_holes prune to change that."));
 
-            var list = new List<ZDO>();
+            var beyond = new List<ZDO>();
             foreach (ZDO z in members)
             {
                 if (z == null) continue;
@@ -1296,23 +1296,23 @@ namespace LeviathanHall
                 // Only homes strictly beyond the mark are listed, and members with no recorded
                 // offset are never pruned.
                 if (home.magnitude <= mark) continue;
-                list.Add(z);
+                beyond.Add(z);
             }
 
-            if (list.Count == 0)
+            if (beyond.Count == 0)
             {
                 Say("Nothing is beyond that. Every home is a plausible spot on this hall.");
                 return;
             }
 
-            Say($"{list.Count} member(s) are past it — unrecoverable.");
+            Say($"{beyond.Count} member(s) are past it — unrecoverable.");
 
-            ZNetScene s = ZNetScene.instance;
-            foreach (ZDO z in list)
+            ZNetScene scene = ZNetScene.instance;
+            foreach (ZDO z in beyond)
             {
                 Vector3 home;
                 Hall.TryLocal(z, out home);
-                ZNetView v = s != null ? s.FindInstance(z) : null;
+                ZNetView v = scene != null ? scene.FindInstance(z) : null;
                 string name = v != null ? Name(v.gameObject) : "?";
                 Say($"  {name} believes home is {home.magnitude:0.0}m away at {home}");
             }
@@ -1329,18 +1329,18 @@ namespace LeviathanHall
             // n counts only removals that did not throw; a failure is logged and the rest carry
             // on.
             int n = 0;
-            foreach (ZDO z in list)
+            foreach (ZDO z in beyond)
             {
                 try
                 {
-                    ZNetView v = s != null ? s.FindInstance(z) : null;
+                    ZNetView v = scene != null ? scene.FindInstance(z) : null;
                     if (v != null && v.IsValid())
                     {
                         // A loaded, valid object is claimed and destroyed through the scene;
                         // otherwise this session takes over the record and it is destroyed through
                         // ZDOMan.
                         v.ClaimOwnership();
-                        s.Destroy(v.gameObject);
+                        scene.Destroy(v.gameObject);
                     }
                     else
                     {
