@@ -65,7 +65,7 @@ namespace LeviathanHall
         private static readonly List<Renderer> RenderersOff = new List<Renderer>();
 
         /// <summary>
-        /// The engine's held placement, read from where the engine keeps it, or false where this
+        /// The engine's held placement, read from where the engine keeps it, or null where this
         /// Unity does not expose it.
         /// </summary>
         private static PropertyInfo _worldPoint;
