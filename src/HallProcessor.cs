@@ -61,15 +61,15 @@ namespace LeviathanHall
         internal List<KeyValuePair<string, int>> Read()
         {
             var list = new List<KeyValuePair<string, int>>();
-            var field = Record();
-            if (field == null)
+            var zdo = Record();
+            if (zdo == null)
             {
                 return list;
             }
 
             // For example, "Copper:3;Coal:12" reads back as Copper 3 then Coal 12, in the order
             // stored.
-            var text = field.GetString(Key, "");
+            var text = zdo.GetString(Key, "");
             if (string.IsNullOrEmpty(text))
             {
                 return list;
@@ -109,8 +109,8 @@ namespace LeviathanHall
         /// </summary>
         private void Write(List<KeyValuePair<string, int>> list)
         {
-            var field = Record();
-            if (field == null)
+            var zdo = Record();
+            if (zdo == null)
             {
                 return;
             }
@@ -132,7 +132,7 @@ namespace LeviathanHall
 
                 b.Append(e.Key).Append(':').Append(e.Value);
             }
-            field.Set(Key, b.ToString());
+            zdo.Set(Key, b.ToString());
         }
 
         /// <summary>
@@ -235,7 +235,7 @@ namespace LeviathanHall
 
             var moved = 0;
             var left = 0;
-            var stuck = new StringBuilder();
+            var took = new StringBuilder();
             for (var i = 0; i < list.Count; i++)
             {
                 // When only is set, every other kind keeps its count and is not added to left.
@@ -274,15 +274,15 @@ namespace LeviathanHall
                 }
 
                 // Only what actually went into the pack is reported as taken.
-                var kept = list[i].Value - remaining;
-                if (kept > 0)
+                var taken = list[i].Value - remaining;
+                if (taken > 0)
                 {
-                    if (stuck.Length > 0)
+                    if (took.Length > 0)
                     {
-                        stuck.Append(", ");
+                        took.Append(", ");
                     }
 
-                    stuck.Append(kept).Append(' ').Append(Processors.Nice(list[i].Key));
+                    took.Append(taken).Append(' ').Append(Processors.Nice(list[i].Key));
                 }
 
                 left += remaining;
@@ -301,11 +301,11 @@ namespace LeviathanHall
             }
             else if (left > 0)
             {
-                BindingHorn.Say(string.Format("Took {0}. Your pack is full — {1} still inside.", stuck, left));
+                BindingHorn.Say(string.Format("Took {0}. Your pack is full — {1} still inside.", took, left));
             }
             else
             {
-                BindingHorn.Say(string.Format("Took {0}.", stuck));
+                BindingHorn.Say(string.Format("Took {0}.", took));
             }
         }
 
@@ -349,13 +349,13 @@ namespace LeviathanHall
                     // Each drop gets a random yaw on top of its random position.
                     var rot = Quaternion.Euler(0f, UnityEngine.Random.Range(0, 360), 0f);
                     var go = UnityEngine.Object.Instantiate(prefab, pos, rot);
-                    var drop2 = go != null ? go.GetComponent<ItemDrop>() : null;
-                    if (drop2 != null)
+                    var spawned = go != null ? go.GetComponent<ItemDrop>() : null;
+                    if (spawned != null)
                     {
                         // The spawned copy's stack is set to this drop's share. A copy without an
                         // ItemDrop keeps the prefab's own stack.
-                        drop2.m_itemData.m_stack = amount;
-                        ItemDrop.OnCreateNew(drop2, false);
+                        spawned.m_itemData.m_stack = amount;
+                        ItemDrop.OnCreateNew(spawned, false);
                     }
 
                     remaining -= amount;
