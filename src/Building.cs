@@ -217,23 +217,23 @@ namespace LeviathanHall
 
             foreach (KeyValuePair<string, Dictionary<ZDOID, Entry>> pair in now)
             {
-                string short_ = Short(pair.Key);
+                string shortKey = Short(pair.Key);
                 // A hall not seen at the last look, which includes every hall on the first sweep,
                 // gets a single count line instead of a listing.
                 if (!Known.TryGetValue(pair.Key, out Dictionary<ZDOID, Entry> before))
                 {
-                    Blackbox.Line($"LEDGER {short_}: {pair.Value.Count} piece(s) on the register");
+                    Blackbox.Line($"LEDGER {shortKey}: {pair.Value.Count} piece(s) on the register");
                     continue;
                 }
 
-                // gone counts records present now but absent at the last look, that is, additions.
+                // added counts records present now but absent at the last look, that is, additions.
                 // With 45 new records, 40 are listed and the summary notes that 5 more were not.
-                int gone = 0;
+                int added = 0;
                 foreach (KeyValuePair<ZDOID, Entry> entry in pair.Value)
                     if (!before.ContainsKey(entry.Key))
                     {
-                        gone++;
-                        if (gone <= Detail) Blackbox.Line("LEDGER " + short_ + ": + " + What(entry.Value));
+                        added++;
+                        if (added <= Detail) Blackbox.Line("LEDGER " + shortKey + ": + " + What(entry.Value));
                     }
                 // away counts records known last time that are missing now and that OnGone did not
                 // remove, meaning they left without a destroy event.
@@ -242,13 +242,13 @@ namespace LeviathanHall
                     if (!pair.Value.ContainsKey(entry.Key))
                     {
                         away++;
-                        if (away <= Detail) Blackbox.Line("LEDGER " + short_ + ": left the register without being destroyed: " + What(entry.Value));
+                        if (away <= Detail) Blackbox.Line("LEDGER " + shortKey + ": left the register without being destroyed: " + What(entry.Value));
                     }
                 // The summary appears only when something changed, and its overflow note covers
                 // additions only.
-                if (gone > 0 || away > 0)
-                    Blackbox.Line($"LEDGER {short_}: +{gone} since the last look, {pair.Value.Count} on the register"
-                        + (gone > Detail ? $" ({gone - Detail} more additions not listed)" : ""));
+                if (added > 0 || away > 0)
+                    Blackbox.Line($"LEDGER {shortKey}: +{added} since the last look, {pair.Value.Count} on the register"
+                        + (added > Detail ? $" ({added - Detail} more additions not listed)" : ""));
             }
 
             // Halls with no records left are absent from now, so they drop out of Known without a
