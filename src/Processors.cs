@@ -48,13 +48,13 @@ namespace LeviathanHall
         /// <param name="prefabName">Prefab name, as in <see cref="Kinds"/>.</param>
         internal static float SpeedOf(string prefabName)
         {
-            ConfigEntry<float> spare;
+            ConfigEntry<float> setting;
             // Falls back to 1 when the speed table, the name or its entry is missing. RunFaster
             // treats 1 as leaving the vanilla timing alone, so a kind with no setting runs as
             // vanilla.
             return Plugin.ProcessSpeeds != null && prefabName != null
-                && Plugin.ProcessSpeeds.TryGetValue(prefabName, out spare) && spare != null
-                    ? spare.Value
+                && Plugin.ProcessSpeeds.TryGetValue(prefabName, out setting) && setting != null
+                    ? setting.Value
                     : 1f;
         }
 
