@@ -501,10 +501,10 @@ namespace LeviathanHall
                     if (ship != null) Blackbox.Line("effects: ship '" + p.name + "' water impact = " + Listing(ship.m_waterImpactEffect));
                 }
 
-                List<string> using_ = new List<string>();
+                List<string> inUse = new List<string>();
                 // Calling Splashes here builds the cache just as Step would.
-                foreach (GameObject p in Splashes()) using_.Add(Sketch(p));
-                Blackbox.Line("effects: USING for spray     = " + (using_.Count > 0 ? string.Join("  ", using_.ToArray()) : "(nothing found)"));
+                foreach (GameObject p in Splashes()) inUse.Add(Sketch(p));
+                Blackbox.Line("effects: USING for spray     = " + (inUse.Count > 0 ? string.Join("  ", inUse.ToArray()) : "(nothing found)"));
 
                 var all = new List<string>();
                 // Only prefab names containing "fx" and one of the Wet words are listed.
