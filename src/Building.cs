@@ -413,7 +413,7 @@ namespace LeviathanHall
             if (ReferenceEquals(_asked, net)) return;
             if (Player.m_localPlayer == null || ZRoutedRpc.instance == null) return;
             _asked = net;
-            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), Watch, "0.4.3");
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), Watch, Plugin.VERSION);
         }
 
         private static void OnWatched(long sender, string text)
