@@ -15,7 +15,7 @@ namespace LeviathanHall
         /// These strings are the wire names of the RPCs. The sender and the registered handler must
         /// use the same string, or the call never arrives.
         /// </summary>
-        private const string Method = "LH_RelocateHall";
+        private const string Relocation = "LH_RelocateHall";
         private const string Arrived = "LH_HallSurfaced";
         private const string Leaving = "LH_HallSubmerging";
         private const string Refused = "LH_HallRefused";
@@ -37,7 +37,7 @@ namespace LeviathanHall
                 // The type arguments must match the arguments the sender passes, in order. For
                 // example, Answer is registered as (string, Vector3, bool) and is sent as hallId,
                 // here, true/false.
-                __instance.Register<string, Vector3>(Method, OnRelocate);
+                __instance.Register<string, Vector3>(Relocation, OnRelocate);
                 __instance.Register<string>(Arrived, OnArrived);
                 __instance.Register<string>(Leaving, OnLeaving);
                 __instance.Register<string>(Refused, OnRefused);
@@ -46,7 +46,7 @@ namespace LeviathanHall
                 __instance.Register<string, Vector3, bool>(Answer, OnAnswer);
                 __instance.Register<string>(Stow, OnStow);
                 __instance.Register<string>(Claim, OnClaim);
-                Plugin.Log.LogInfo($"Registered RPCs {Method}, {Arrived}, {Leaving}.");
+                Plugin.Log.LogInfo($"Registered RPCs {Relocation}, {Arrived}, {Leaving}.");
             }
         }
 
@@ -415,7 +415,7 @@ namespace LeviathanHall
                 return;
             }
 
-            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), Method, hallId, pos);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), Relocation, hallId, pos);
         }
 
         internal static void HornLifted(string hallId, Vector3 playerPos)

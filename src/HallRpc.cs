@@ -26,7 +26,7 @@ namespace LeviathanHall
         /// registers by the same text, so a peer using a different value for one of them has no
         /// handler for that call.
         /// </summary>
-        private const string Method = "LH_RelocateHall";
+        private const string Relocation = "LH_RelocateHall";
         private const string Arrived = "LH_HallSurfaced";
         private const string Leaving = "LH_HallSubmerging";
         private const string Refused = "LH_HallRefused";
@@ -48,7 +48,7 @@ namespace LeviathanHall
         private const string Edges = "LH_BridgeEdges";
 
         /// <summary>
-        /// Server handler for Method. It checks command rights, then whether the destination is
+        /// Server handler for Relocation. It checks command rights, then whether the destination is
         /// clear, and only then calls Depart, which checks for people aboard and runs the sink
         /// delay.
         /// </summary>
@@ -503,14 +503,14 @@ namespace LeviathanHall
 
             var members = Hall.Members(hallId, host.m_uid);
             // A missing StowWithLivingAboard entry counts as false, so the refusal applies.
-            if (Hall.AnyoneAboard(members, host.GetPosition(), out int droppedPlayers, out int droppedSprites) && (Plugin.StowWithLivingAboard == null || !Plugin.StowWithLivingAboard.Value))
+            if (Hall.AnyoneAboard(members, host.GetPosition(), out int players, out int creatures) && (Plugin.StowWithLivingAboard == null || !Plugin.StowWithLivingAboard.Value))
             {
                 // Players and tamed creatures aboard refuse it, unless the setting allows it.
-                string left = droppedPlayers > 0 && droppedSprites > 0
-                    ? droppedPlayers + " of you and " + droppedSprites + " tamed creature(s) are"
-                    : droppedPlayers > 0 ? (droppedPlayers == 1 ? "you are" : droppedPlayers + " of you are")
-                    : droppedSprites + " tamed creature(s) are";
-                Plugin.Log.LogInfo("Refused to stow hall " + hallId.Substring(0, 8) + ": " + droppedPlayers + " player(s), " + droppedSprites + " creature(s) aboard.");
+                string left = players > 0 && creatures > 0
+                    ? players + " of you and " + creatures + " tamed creature(s) are"
+                    : players > 0 ? (players == 1 ? "you are" : players + " of you are")
+                    : creatures + " tamed creature(s) are";
+                Plugin.Log.LogInfo("Refused to stow hall " + hallId.Substring(0, 8) + ": " + players + " player(s), " + creatures + " creature(s) aboard.");
                 if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(Back(sender), Refused, "It will not go under while " + left + " standing on it.");
                 return;
             }
@@ -520,11 +520,11 @@ namespace LeviathanHall
 
             // The tags come down shortly before the sink time ends.
             float sink = Plugin.SinkSeconds != null ? Plugin.SinkSeconds.Value : 4f;
-            // warm is a quarter of the sink time, capped at 1. Sink 4 gives warm 1, so Submerge
+            // lead is a quarter of the sink time, capped at 1. Sink 4 gives lead 1, so Submerge
             // runs at 3. Sink 2 gives 0.5, so it runs at 1.5. Sink 0 or below runs it at once,
             // because the delay is clamped at 0.
-            float warm = Mathf.Min(1.0f, sink * 0.25f);
-            Scheduler.After(Mathf.Max(0f, sink - warm), () =>
+            float lead = Mathf.Min(1.0f, sink * 0.25f);
+            Scheduler.After(Mathf.Max(0f, sink - lead), () =>
             {
                 Hall.Submerge(hallId);
                 // Settle is broadcast only after Submerge has run on the server.
@@ -719,9 +719,9 @@ namespace LeviathanHall
             // The distance stays 9999 when the sender's position is unknown. Otherwise it is
             // measured on the flat between the host and the player.
             float dist = 9999f;
-            if (HallKeys.PositionOf(sender, out var pp))
+            if (HallKeys.PositionOf(sender, out var senderPos))
             {
-                var flat = host.GetPosition() - pp; flat.y = 0f;
+                var flat = host.GetPosition() - senderPos; flat.y = 0f;
                 dist = flat.magnitude;
             }
             // The reply gives the hall's stowed state, the distance and whether a gangway exists,
@@ -828,7 +828,7 @@ namespace LeviathanHall
         internal static void RequestRelocate(string hallId, Vector3 pos)
         {
             // On the host the clearance check and Depart run here, and a refusal is spoken
-            // locally. A client sends Method, and OnRelocate on the server runs its own checks.
+            // locally. A client sends Relocation, and OnRelocate on the server runs its own checks.
             if (ZNet.instance != null && ZNet.instance.IsServer())
             {
                 if (!Hall.DestinationClear(hallId, pos, out int clashed))
@@ -840,7 +840,7 @@ namespace LeviathanHall
                 Depart(hallId, pos);
             }
             else if (ZRoutedRpc.instance == null) BindingHorn.Say("Not connected — the horn makes no sound.");
-            else ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), Method, hallId, pos);
+            else ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), Relocation, hallId, pos);
         }
 
         /// <summary>
@@ -853,7 +853,7 @@ namespace LeviathanHall
         {
             static void Postfix(ZRoutedRpc __instance)
             {
-                __instance.Register<string, Vector3>(Method, OnRelocate);       // client -> server: "move this hall here"
+                __instance.Register<string, Vector3>(Relocation, OnRelocate);       // client -> server: "move this hall here"
                 __instance.Register<string>(Arrived, OnArrived);                 // server -> all: finish the move client-side
                 __instance.Register<string>(Leaving, OnLeaving);                 // server -> all: start sinking
                 __instance.Register<string>(Refused, OnRefused);                // server -> client: why it didn't move
@@ -874,7 +874,7 @@ namespace LeviathanHall
                 __instance.Register<string, int>(Resync, OnResync);                     // client -> server: my copy sees records wrong
                 __instance.Register<string, string>(Edges, OnEdges);                    // client -> server: the hall's measured edges
                 Ledger.Register(__instance);   // the server's book of edits — see Ledger.cs
-                Plugin.Log.LogInfo("Registered RPCs " + Method + ", " + Arrived + ", " + Leaving + ".");
+                Plugin.Log.LogInfo("Registered RPCs " + Relocation + ", " + Arrived + ", " + Leaving + ".");
             }
         }
     }
