@@ -149,11 +149,11 @@ namespace LeviathanHall
                 if (Time.time >= r.NextNote)
                 {
                     r.NextNote = Time.time + 1f;
-                    bool held = r.Host != null && r.Host.IsValid();
+                    bool hostValid = r.Host != null && r.Host.IsValid();
                     Blackbox.Line(string.Format("{0} {1} t={2:0.00} offset={3:0.0} ",
                         r.Sinking ? "sink" : "rise", Tag(r.HallId), t, offset)
                         + string.Format("objects={0} hostRecordY={1}",
-                        r.Objects.Count, held ? r.Host.GetPosition().y.ToString("0.0") : "none"));
+                        r.Objects.Count, hostValid ? r.Host.GetPosition().y.ToString("0.0") : "none"));
                 }
 
                 if (t < 1f) continue;
