@@ -85,9 +85,9 @@ namespace LeviathanHall
                 // trace.prev.log is deleted first.
                 if (info.Exists && info.Length > 2000000L)
                 {
-                    string goes = Path.Combine(dir, "trace.prev.log");
-                    if (File.Exists(goes)) File.Delete(goes);
-                    File.Move(_path, goes);
+                    string previous = Path.Combine(dir, "trace.prev.log");
+                    if (File.Exists(previous)) File.Delete(previous);
+                    File.Move(_path, previous);
                 }
             }
             catch { }   // a busy file is still a logging file this session: append to it
