@@ -97,7 +97,7 @@ namespace LeviathanHall
             // after a marked boundary.
             File.AppendAllText(_path,
                 "\n===== " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  "
-                + "Leviathan Hall" + " " + "0.4.3" + "  "
+                + Plugin.NAME + " " + Plugin.VERSION + "  "
                 + (dedicated ? "DEDICATED SERVER" : "client") + " =====\n");
         }
 
