@@ -411,7 +411,7 @@ namespace LeviathanHall
                 // it lifted while the dialog was open, or this client was out of date and confirmed a
                 // hall already raised — raising it again would restart the rise and count it a second
                 // time; leave it as it is.
-                if (Hall.IsStowed(host) == true) RaiseInPlace(hallId, sender);
+                if (Hall.IsStowed(host)) RaiseInPlace(hallId, sender);
                 return;
             }
             // Stragglers are adopted while the hall is still at its old place, before the gangway

@@ -182,8 +182,8 @@ namespace LeviathanHall
         /// </summary>
         private static float DepthFor(ZDO host, bool sinking)
         {
-            float base_ = Plugin.RiseDepth != null ? Plugin.RiseDepth.Value : 28f;
-            if (host == null || ZoneSystem.instance == null) return base_;
+            float configured = Plugin.RiseDepth != null ? Plugin.RiseDepth.Value : 28f;
+            if (host == null || ZoneSystem.instance == null) return configured;
             float water = ZoneSystem.instance.m_waterLevel;
             // home is the height the move is measured from. When sinking it is the host's current
             // height; when rising it is the host's recorded LH_surfaceY, or water level if that is
@@ -201,10 +201,10 @@ namespace LeviathanHall
             // For example, with water at 30, home at 30 and the tallest piece 20 above the host,
             // needed is 26 and a base of 28 stays. A piece 25 above the host gives 31 instead.
             float needed = home - water + tallest + 6f;
-            float depth = Mathf.Max(base_, needed);
-            if (depth > base_)
+            float depth = Mathf.Max(configured, needed);
+            if (depth > configured)
                 Plugin.Debug(string.Format("Hall stands {0:0.0}m tall; animating it through {1:0.0}m rather than {2:0.0}m.",
-                    tallest, depth, base_));
+                    tallest, depth, configured));
             return depth;
         }
 
