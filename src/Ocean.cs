@@ -172,14 +172,14 @@ namespace LeviathanHall
             // entry, are counted as disbelieved and ignored.
             float limit = (Plugin.HallRadius != null ? Plugin.HallRadius.Value : 48f) + Body;
 
-            Quaternion inverse = host.GetRotation();
+            Quaternion turn = host.GetRotation();
             foreach (ZDO zdo in Hall.Members(hallId, host.m_uid))
             {
                 if (zdo == null || !Hall.TryLocal(zdo, out Vector3 local)) continue;
                 if (!string.IsNullOrEmpty(zdo.GetString("LH_bridge", ""))) continue; // bridges do not count toward the outline
                 // Turned by the hall's heading, so the count below is in
                 // the world's directions.
-                Vector3 b = inverse * local;
+                Vector3 b = turn * local;
                 float reach = Mathf.Sqrt(b.x * b.x + b.z * b.z);
                 if (reach <= Body) continue; // the keel's own footprint is the middle
                 if (reach > limit)
