@@ -269,12 +269,12 @@ namespace LeviathanHall
             float wanted = Plugin.MinDepth.Value;
             // Raised to the greatest depth sampled, which the shallow-water refusal reports as the
             // deepest.
-            float shallowest = -999f;
+            float deepest = -999f;
 
             bool seenOthers = false;
             // The hall's footprint from its middle, held against the seabed
             // at every candidate spot.
-            float[] clear = Outline(hallId);
+            float[] outline = Outline(hallId);
 
             {
                 float gap = Plugin.ShoreGap != null ? Mathf.Max(0f, Plugin.ShoreGap.Value) : 4f;
@@ -296,7 +296,7 @@ namespace LeviathanHall
                         candidate.y = zones.m_waterLevel;
 
                         float depth = DepthAt(candidate);
-                        if (depth > shallowest) shallowest = depth;
+                        if (depth > deepest) deepest = depth;
                         if (depth < wanted) continue;
 
                         // Forward-biased: where the player is looking first.
@@ -305,7 +305,7 @@ namespace LeviathanHall
                         // the costly footprint test, so shoreHit counts only candidates that were
                         // actually tested.
                         if (along <= bestAlong) continue;
-                        if (!StandsClear(candidate, clear, gap)) { shoreHit++; continue; }
+                        if (!StandsClear(candidate, outline, gap)) { shoreHit++; continue; }
 
                         bestAlong = along;
                         best = candidate;
@@ -316,13 +316,13 @@ namespace LeviathanHall
                         // Kept away from every other hall.
                         if (!IsClear(best, hallId)) { seenOthers = true; continue; }
                         spot = best;
-                        float widest = 0f; foreach (float v in clear) if (v > widest) widest = v;
+                        float widest = 0f; foreach (float v in outline) if (v > widest) widest = v;
                         Blackbox.Line($"spot: {dist:0}m from the caller in {DepthAt(best):0.#}m"
                             + $" of water; the hall reaches up to {widest:0.#}m "
                             + $"from its middle and {gap:0.#}m of open water is kept beyond that; "
                             + $"{shoreHit} nearer place(s) were deep enough in the middle but had "
                             + $"shore under the edges; {Disbelieved} record(s) too far out to "
-                            + $"believe; reach by heading (N, then every 15 degrees clockwise): {Describe(clear)}");
+                            + $"believe; reach by heading (N, then every 15 degrees clockwise): {Describe(outline)}");
                         return true;
                     }
                 }
@@ -341,13 +341,13 @@ namespace LeviathanHall
                     Plugin.Log.LogInfo($"Call refused: {shoreHit} spot(s) within {far:0}m were deep enough in the middle, none with water under the whole hall.");
                     Blackbox.Line($"spot REFUSED: {shoreHit} place(s) within {far:0}m of {origin:F0} were deep enough in the middle, none had water "
                         + $"under the whole hall with {gap:0.#}m to spare; {Disbelieved} record(s) too far out to believe; "
-                        + $"reach by heading (N, then every 15 degrees clockwise): {Describe(clear)}");
+                        + $"reach by heading (N, then every 15 degrees clockwise): {Describe(outline)}");
                 }
                 else
                 {
                     why = "The sea here is too shallow — try another stretch.";
-                    Plugin.Log.LogInfo($"Call refused: nothing {wanted:0.#}m deep within {far:0}m; deepest was {shallowest:0.#}m.");
-                    Blackbox.Line($"spot REFUSED: nothing {wanted:0.#}m deep within {far:0}m of {origin:F0}; deepest was {shallowest:0.#}m");
+                    Plugin.Log.LogInfo($"Call refused: nothing {wanted:0.#}m deep within {far:0}m; deepest was {deepest:0.#}m.");
+                    Blackbox.Line($"spot REFUSED: nothing {wanted:0.#}m deep within {far:0}m of {origin:F0}; deepest was {deepest:0.#}m");
                 }
                 return false;
             }
