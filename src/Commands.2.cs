@@ -266,8 +266,8 @@ namespace LeviathanHall
             // and 5m list as 9, 5, 2. Squared lengths keep the same order without a square root.
             members.Sort(delegate(ZDO a, ZDO b)
             {
-                Vector3 da = b.GetPosition() - origin, db = a.GetPosition() - origin;
-                return (da.sqrMagnitude).CompareTo(db.sqrMagnitude);
+                Vector3 db = b.GetPosition() - origin, da = a.GetPosition() - origin;
+                return (db.sqrMagnitude).CompareTo(da.sqrMagnitude);
             });
             int shown = 0;
             foreach (ZDO member in members)

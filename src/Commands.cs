@@ -396,11 +396,11 @@ namespace LeviathanHall
             // Farthest first
             all.Sort((a, b) =>
             {
-                // Distances are taken with a and b swapped, so the comparer sorts by falling
+                // b's distance is compared against a's, so the comparer sorts by falling
                 // distance and the farthest records come first.
-                float da = (b.GetPosition() - origin).sqrMagnitude;
-                float db = (a.GetPosition() - origin).sqrMagnitude;
-                return da.CompareTo(db);
+                float db = (b.GetPosition() - origin).sqrMagnitude;
+                float da = (a.GetPosition() - origin).sqrMagnitude;
+                return db.CompareTo(da);
             });
 
             int i = 0;
