@@ -271,11 +271,11 @@ namespace LeviathanHall
             if (string.IsNullOrEmpty(edges)) return list;
             foreach (string part in edges.Split(';'))
             {
-                string[] n = part.Split(',');
+                string[] coords = part.Split(',');
                 float x, y, z;
-                if (n.Length == 3 && float.TryParse(n[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x)
-                    && float.TryParse(n[1], NumberStyles.Float, CultureInfo.InvariantCulture, out y)
-                    && float.TryParse(n[2], NumberStyles.Float, CultureInfo.InvariantCulture, out z))
+                if (coords.Length == 3 && float.TryParse(coords[0], NumberStyles.Float, CultureInfo.InvariantCulture, out x)
+                    && float.TryParse(coords[1], NumberStyles.Float, CultureInfo.InvariantCulture, out y)
+                    && float.TryParse(coords[2], NumberStyles.Float, CultureInfo.InvariantCulture, out z))
                     list.Add(new Vector3(x, y, z));
             }
             return list;
