@@ -56,7 +56,7 @@ namespace LeviathanHall
         internal static bool AdminOnly(string name)
         {
             // The server: dedicated server, or the host of a single-player world.
-            if ((ZNet.instance != null && ZNet.instance.IsServer())) return true;
+            if (ZNet.instance != null && ZNet.instance.IsServer()) return true;
 
             // Anyone on the server's admin list.
             var sync = SynchronizationManager.Instance;
