@@ -613,7 +613,7 @@ namespace LeviathanHall
         [HarmonyPatch(typeof(Player), "OnSpawned")]
         internal static class SpawnStamp
         {
-            static void Postfix(Player __instance) { if ((UnityEngine.Object)__instance == (UnityEngine.Object)Player.m_localPlayer) _spawnedAt = Time.time; }
+            static void Postfix(Player __instance) { if (__instance == Player.m_localPlayer) _spawnedAt = Time.time; }
         }
 
         [HarmonyPatch(typeof(Humanoid), "EquipItem")]
@@ -628,7 +628,7 @@ namespace LeviathanHall
             {
                 if (!__result || !BindingHorn.IsHorn(item)) return;
                 Player player = __instance as Player;
-                if (player == null || (UnityEngine.Object)player != (UnityEngine.Object)Player.m_localPlayer) return;
+                if (player == null || player != Player.m_localPlayer) return;
                 if (Restoring || Time.time - _spawnedAt < 3f) return;
 
                 // Standing on a settled leviathan, equipping the horn binds it
@@ -665,7 +665,7 @@ namespace LeviathanHall
             {
                 if (!BindingHorn.IsHorn(item)) return;
                 Player player = __instance as Player;
-                if (player == null || (UnityEngine.Object)player != (UnityEngine.Object)Player.m_localPlayer) return;
+                if (player == null || player != Player.m_localPlayer) return;
                 if (Restoring) return;
                 if (Plugin.DismissOnUnequip == null || !Plugin.DismissOnUnequip.Value) return;
 
