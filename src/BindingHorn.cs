@@ -84,7 +84,6 @@ namespace LeviathanHall
                     AdoptCelebrationHornArt(sh);
                 }
 
-                GameObject wrapper = prefab;
                 bool sync = false;
                 // Base cost is 10 Chitin at the workbench, with 5 more per upgrade level.
                 var cfg = new ItemConfig
@@ -96,7 +95,7 @@ namespace LeviathanHall
                 };
                 // The prefab passed here is the clone reshaped above, so the registered item
                 // carries those changes.
-                var ci = new CustomItem(wrapper, sync, cfg);
+                var ci = new CustomItem(prefab, sync, cfg);
                 ItemManager.Instance.AddItem(ci);
 
                 Plugin.Log.LogInfo("Registered item '" + PrefabName + "'.");
