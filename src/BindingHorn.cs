@@ -84,7 +84,7 @@ namespace LeviathanHall
                     AdoptCelebrationHornArt(sh);
                 }
 
-                bool sync = false;
+                bool fixReference = false;
                 // Base cost is 10 Chitin at the workbench, with 5 more per upgrade level.
                 var cfg = new ItemConfig
                 {
@@ -95,7 +95,7 @@ namespace LeviathanHall
                 };
                 // The prefab passed here is the clone reshaped above, so the registered item
                 // carries those changes.
-                var ci = new CustomItem(prefab, sync, cfg);
+                var ci = new CustomItem(prefab, fixReference, cfg);
                 ItemManager.Instance.AddItem(ci);
 
                 Plugin.Log.LogInfo("Registered item '" + PrefabName + "'.");
