@@ -374,17 +374,17 @@ namespace LeviathanHall
             if (horns.Count == 1) { Menu(player, horns[0].Key, horns[0].Value, underfoot); return; }
 
             // More than one: ask which.
-            List<HornChoice.Option> pick = new List<HornChoice.Option>();
+            List<HornChoice.Option> options = new List<HornChoice.Option>();
             foreach (KeyValuePair<string, ItemDrop.ItemData> kv in horns)
             {
                 string id = kv.Key;
                 ItemDrop.ItemData item = kv.Value;
                 // id and item are fresh locals each time round, so every button opens the menu for
                 // its own horn.
-                pick.Add(new HornChoice.Option(Name(id), () => Menu(player, id, item, underfoot)));
+                options.Add(new HornChoice.Option(Name(id), () => Menu(player, id, item, underfoot)));
             }
             // No cancel action is passed, so dismissing this picker does nothing further.
-            HornChoice.Ask("Which leviathan?", "You carry more than one horn.", pick);
+            HornChoice.Ask("Which leviathan?", "You carry more than one horn.", options);
         }
 
         static ItemDrop.ItemData FirstHorn(Player player)
