@@ -37,15 +37,15 @@ namespace LeviathanHall
             {
                 // CreateClonedPrefab can hand back null; the horn is then never registered and
                 // nothing below runs.
-                GameObject loadout = PrefabManager.Instance.CreateClonedPrefab(PrefabName, CloneFrom);
-                if (loadout == null)
+                GameObject prefab = PrefabManager.Instance.CreateClonedPrefab(PrefabName, CloneFrom);
+                if (prefab == null)
                 {
                     Plugin.Log.LogError("Could not clone '" + CloneFrom + "' — binding horn not registered.");
                     return;
                 }
                 // A clone without an ItemDrop keeps every inherited setting and icon but is still
                 // registered as an item.
-                ItemDrop drop = loadout.GetComponent<ItemDrop>();
+                ItemDrop drop = prefab.GetComponent<ItemDrop>();
                 if (drop != null)
                 {
                     ItemDrop.ItemData.SharedData sh = drop.m_itemData.m_shared;
@@ -60,7 +60,7 @@ namespace LeviathanHall
                 }
 
                 // Recipe cost is 10 Chitin at the workbench, plus 5 more per upgrade level.
-                CustomItem item = new CustomItem(loadout, false, new ItemConfig
+                CustomItem item = new CustomItem(prefab, false, new ItemConfig
                 {
                     Name = "Binding Horn",
                     Description = "Carved from leviathan chitin. Press it to a willing beast's back and it will answer you.",

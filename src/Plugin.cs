@@ -25,11 +25,11 @@ using System.Linq;
 namespace LeviathanHall
 {
     /// <summary>
-    /// The id, name and version here repeat the constants below and must change with them. Jotunn's
+    /// The id, name and version are the constants below. Jotunn's
     /// check requires every peer to have the mod, with versions matching down to the minor number.
     /// PlantEasily is only a soft dependency, so the mod also loads without it.
     /// </summary>
-    [BepInPlugin("com.cybetor.leviathanhall", "Leviathan Hall", "0.4.3")]
+    [BepInPlugin(GUID, NAME, VERSION)]
     [BepInDependency(Jotunn.Main.ModGuid)]
     [BepInDependency("advize.PlantEasily", BepInDependency.DependencyFlags.SoftDependency)]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
